@@ -1,0 +1,8 @@
+namespace CLSCLientLibrary
+{
+	public class AppName
+	{
+		public const string Qbdt = "qbdt";
+		public const string Pos = "pos";
+	};
+}

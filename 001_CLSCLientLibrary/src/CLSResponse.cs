@@ -1,0 +1,9 @@
+namespace CLSCLientLibrary
+{
+	public class CLSResponse
+	{
+		public Status CLSStatus { get; set; }
+
+		public string Payload { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+namespace CLSCLientLibrary
+{
+    /// <summary>
+    /// Severity of a log message, from lowest to highest.
+    /// </summary>
+    public enum MessageType
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+}

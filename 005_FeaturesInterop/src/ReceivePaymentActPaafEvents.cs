@@ -1,0 +1,12 @@
+namespace FeaturesInterop
+{
+    /// <summary>
+    /// Constructing this class has no effect; it carries no behaviour.
+    /// </summary>
+    class ReceivePaymentActPaafEvents
+    {
+        public ReceivePaymentActPaafEvents()
+        {
+        }
+    }
+}

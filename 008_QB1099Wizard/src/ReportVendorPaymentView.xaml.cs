@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using QB1099Wizard.Model;
-using QB1099Wizard.Utils.Constants;
+using static QB1099Wizard.Utils.Constants;
 using QB1099Wizard.Utils;
 using System.Windows.Input;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using QB1099Wizard.Model;
-using QB1099Wizard.Controls;
 using System.Windows.Media;
 using System.Windows.Input;
 using Microsoft.Windows.Controls;

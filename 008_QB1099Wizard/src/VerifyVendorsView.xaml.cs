@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using QB1099Wizard.Utils.Constants;
+using static QB1099Wizard.Utils.Constants;
 using QB1099Wizard.Utils;
 using QB1099Wizard.Model;
 using ManagedCommon.Utils.Tracing;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using QB1099Wizard.Commands;
 using QB1099Wizard.DataAccess;
-using QB1099Wizard.DataAccess.QB1099EntityFactory;
+using static QB1099Wizard.DataAccess.QB1099EntityFactory;
 using QB1099Wizard.Model;
 using QB1099Wizard.Utils;
 using ManagedCommon.Utils.Tracing;
@@ -237,13 +237,14 @@ namespace QB1099Wizard
         }
 
         /// <summary>
-        /// Only the account mapping data is written here; vendor data was already written on the
-        /// way into this screen.
+        /// Only the account mapping and threshold data are written here; vendor data was already
+        /// written on the way into this screen.
         /// </summary>
         void ReportVendorPaymentView_SaveCloseNavigation(object sender, RoutedEventArgs e)
         {
             //call to update child entities and close wizard
             QB1099AccountEntityData.Update1099EntityData();
+            QB1099ThresholdEntityData.Update1099EntityData();
             CloseWizard();
         }
 
@@ -389,6 +390,7 @@ namespace QB1099Wizard
             bool canMoveNext = false;
             //perform the file write operation in temporary file
             QB1099AccountEntityData.Update1099EntityData();
+            QB1099ThresholdEntityData.Update1099EntityData();
             
             //Get All the report data to show in Review stmt screen
             QB1099DataRepository.Instance.GetReportData();

@@ -1,6 +1,6 @@
 using System;
 using QB1099Wizard.Commands;
-using QB1099Wizard.DataAccess.QB1099EntityFactory;
+using static QB1099Wizard.DataAccess.QB1099EntityFactory;
 
 namespace QB1099Wizard.DataAccess
 {

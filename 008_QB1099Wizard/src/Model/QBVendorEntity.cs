@@ -154,8 +154,8 @@ namespace QB1099Wizard.Model
             set
             {
                 _Zip = value;
-                // The combined string is rebuilt only here, in the Zip setter. Setting City or
-                // State alone leaves CityStateZip stale until Zip is set again.
+                // The combined string is rebuilt here; the City and State setters call this
+                // setter again so it follows them too.
                 if (_City.Length == 0 && _State.Length == 0 && _Zip.Length == 0)
                 {
                     _CityStateZip = " ";
@@ -218,6 +218,7 @@ namespace QB1099Wizard.Model
             set
             {
                 _City  = value;
+                Zip = _Zip;
             }
         }
 
@@ -234,6 +235,7 @@ namespace QB1099Wizard.Model
             set
             {
                 _State = value;
+                Zip = _Zip;
             }
         }
 
@@ -399,30 +401,27 @@ namespace QB1099Wizard.Model
                 return _Address4;
             }
 
-            // Setting Address4 rebuilds Address from the four lines. Unused lines hold " ", which
-            // is not empty, so those lines and their ", " separators are still added.
+            // Setting Address4 rebuilds Address from the four lines, joined with ", ". Unused
+            // lines hold " " and are skipped with their separators.
             set
             {
                 _Address4 = value;
-                // Address is reassigned only when Address1 is non-empty. Otherwise the later lines
-                // are appended onto the existing Address text.
-                if (!string.IsNullOrEmpty(_Address1))
-                    _Address = _Address1;
-                if (!string.IsNullOrEmpty(_Address2))
+                _Address = string.IsNullOrWhiteSpace(_Address1) ? string.Empty : _Address1;
+                if (!string.IsNullOrWhiteSpace(_Address2))
                 {
-                    if (!string.IsNullOrEmpty(_Address1))
+                    if (_Address.Length > 0)
                         _Address += ", ";
                     _Address += _Address2;
                 }
-                if (!string.IsNullOrEmpty(_Address3))
+                if (!string.IsNullOrWhiteSpace(_Address3))
                 {
-                    if (!string.IsNullOrEmpty(_Address2))
+                    if (_Address.Length > 0)
                         _Address += ", ";
                     _Address += _Address3;
                 }
-                if (!string.IsNullOrEmpty(_Address4))
+                if (!string.IsNullOrWhiteSpace(_Address4))
                 {
-                    if (!string.IsNullOrEmpty(_Address3))
+                    if (_Address.Length > 0)
                         _Address += ", ";
                     _Address += _Address4;
                 }

@@ -196,9 +196,9 @@ namespace SetUp.Windows
     {
         public override bool IsReadyToShowIPP()
         {
-            // Only the country flag and the sample-file check count here; a warning shows the last
+            // The system-check gates and the sample-file check count here; a warning shows the last
             // error, which may come from an earlier failed check.
-            bool bIsReady = ((_bCountryReady) && IsNotSampleCompanyFile());
+            bool bIsReady = (base.IsReadyToShowIPP() && IsNotSampleCompanyFile());
             // Throw a messae box to inform the user that is not a supported feature.
             if (!bIsReady)
             {

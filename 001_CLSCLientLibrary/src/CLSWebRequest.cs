@@ -10,15 +10,9 @@ namespace CLSCLientLibrary
     internal class CLSWebRequest : ICLSWebRequest
     {
         private const string Method = "POST";
-        /// <summary>
-        /// Only one callback is held per instance, so a second async send before the first
-        /// completes redirects the first response to the newer callback.
-        /// </summary>
-        private Action<Status> m_responseCallBack;
         public void SendDataAsync(Uri url, string data, Action<Status> responseCallBack)
         {
-            m_responseCallBack = responseCallBack;
-            SendToCloudLoggingService(url, data);
+            SendToCloudLoggingService(url, data, responseCallBack);
         }
 
         public Status SendDataSync(Uri url, string data)
@@ -34,23 +28,24 @@ namespace CLSCLientLibrary
             return GetStatus(System.Text.Encoding.UTF8.GetString(receivingData));
         }
 
-        private void SendToCloudLoggingService(Uri url, string data)
+        private void SendToCloudLoggingService(Uri url, string data, Action<Status> responseCallBack)
         {
             WebClient webClient = new WebClient();
             webClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
             webClient.UploadDataCompleted += UploadDataCallback;
             byte[] sendingData = System.Text.Encoding.ASCII.GetBytes(data);
-            // Returns at once; completion is raised on UploadDataCallback.
-            webClient.UploadDataAsync(url, Method, sendingData);
+            // Returns at once; completion is raised on UploadDataCallback with this send's callback.
+            webClient.UploadDataAsync(url, Method, sendingData, responseCallBack);
         }
 
         private void UploadDataCallback(object sender, UploadDataCompletedEventArgs e)
         {
+            var responseCallBack = (Action<Status>)e.UserState;
             if (e.Error != null)
             {
                 //log error
                 CLSLogger.LogMessage(MessageType.Error, "Cloud Logging Service post message returned an error: " + e.Error);
-                InvokeResponseCallBackFailure();
+                InvokeResponseCallBackFailure(responseCallBack);
                 return;
             }
 
@@ -65,21 +60,21 @@ namespace CLSCLientLibrary
 
             string response = System.Text.Encoding.UTF8.GetString(receivedData);
             Status status = GetStatus(response);
-            CLSLogger.LogMessage(MessageType.Info, "Response from Cloud Logging Service: ", response);
-            InvokeResponseCallBack(status);
+            CLSLogger.LogMessage(MessageType.Info, "Response from Cloud Logging Service: {0}", response);
+            InvokeResponseCallBack(responseCallBack, status);
         }
 
-        private void InvokeResponseCallBack(Status status)
+        private void InvokeResponseCallBack(Action<Status> responseCallBack, Status status)
         {
-            if (m_responseCallBack != null)
+            if (responseCallBack != null)
             {
-                m_responseCallBack(status);
+                responseCallBack(status);
             }
         }
 
-        private void InvokeResponseCallBackFailure()
+        private void InvokeResponseCallBackFailure(Action<Status> responseCallBack)
         {
-            InvokeResponseCallBack(Status.Failed);
+            InvokeResponseCallBack(responseCallBack, Status.Failed);
         }
 
         private Status GetStatus(String response)

@@ -353,7 +353,8 @@ namespace CLSCLientLibrary
 				factDataBuilder.Append(keyValueBuilder);
 			}
 
-			if (factDataBuilder.Length > 0)
+			// An event without additional data is still sent, as its basic payload alone.
+			if (factDataBuilder.Length > 0 || payloads.Count == 0)
 			{
 				payloads.Add(factDataBuilder.ToString());
 			}

@@ -8,6 +8,10 @@ namespace CLSCLientLibrary
         Debug,
         Info,
         Warning,
-        Error
+        Error,
+        /// <summary>
+        /// A record of key/value attributes rather than a severity.
+        /// </summary>
+        KeyValue
     }
 }

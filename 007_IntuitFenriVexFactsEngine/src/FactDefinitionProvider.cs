@@ -51,11 +51,11 @@ namespace Intuit.FenriVex.FactsEngine
         }
 
         /// <summary>
-        /// Only clears the flag; the next property read reloads. The list itself is never cleared
-        /// here, so a reload appends to the existing definitions.
+        /// Empties the list and clears the flag; the next property read reloads.
         /// </summary>
         public void ReloadDefinitions()
         {
+            this.listOfFactDefinitions.Clear();
             this.isInitialized=false;
         }
 
@@ -139,8 +139,8 @@ namespace Intuit.FenriVex.FactsEngine
             try
             {
                 string identifierName = GetTextForChildNode(node, "Identifier/Name");
-                string identifierDescription = GetTextForChildNode(node, "Identifier/Description");
-                string identifierGroup = GetTextForChildNode(node, "Identifier/Group");
+                string identifierDescription = GetTextForChildNode(node, "Identifier/Description") ?? string.Empty;
+                string identifierGroup = GetTextForChildNode(node, "Identifier/Group") ?? string.Empty;
                 string sourceTypeName = GetTextForChildNode(node, "SourceType/Name");
                 string sourceTypeContext = GetTextForChildNode(node, "SourceType/Parameters/Context");
                 string query = GetTextForChildNode(node, "Query");

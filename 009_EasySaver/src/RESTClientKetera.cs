@@ -5,7 +5,6 @@ using System.Text;
 using RestSharp;
 using KeteraResponse;
 using System.Windows;
-using Intuit.Framework.View;
 using EasySaver.ViewModel;
 using System.Runtime.InteropServices;
 using EasySaver.Util;
@@ -70,9 +69,9 @@ namespace EasySaver
         }
 
         /// <summary>
-        /// The result code is not checked, so whatever m_strData holds after the call is returned.
-        /// That is the preset text if the host leaves the buffer as it was. Any exception yields an
-        /// empty string, and AddToCart then sends an empty cartId.
+        /// Returns the host's cart ID when it answers 1, else an empty string (so View Cart stays
+        /// disabled). Any exception yields an empty string too, and AddToCart then sends an empty
+        /// cartId.
         /// </summary>
         public string GetCartID()
         {
@@ -87,8 +86,7 @@ namespace EasySaver
                 // after assigning the string so the two stay in step.
                 outData.m_nSize = (UInt32)outData.m_strData.Length;
 
-                QBPC_GetData("GetCartID", ref outData);
-                strReturn = outData.m_strData;
+                strReturn = QBPC_GetData("GetCartID", ref outData) == 1 ? outData.m_strData : string.Empty;
             }
             catch (Exception e)
             {
@@ -301,7 +299,7 @@ namespace EasySaver
 
             if (GetAddToCartUrl(ref strURL))
             {
-                client.BaseUrl = strURL;
+                client.BaseUrl = new Uri(strURL);
 
                 //gather rquired information to be sent to API
                 var request = new RestRequest();
@@ -323,7 +321,7 @@ namespace EasySaver
                 // content type.
                 request.AddParameter("application/xml", strProductsBuffer.ToString(), ParameterType.RequestBody);
 
-                  response = client.Execute<AddToCartResponse>(request);
+                  response = (RestResponse<AddToCartResponse>)client.Execute<AddToCartResponse>(request);
             }
             return response;
         }
@@ -340,7 +338,7 @@ namespace EasySaver
             strBuffer.Append("</id><quantity>");
             strBuffer.Append(product.quantity);
             strBuffer.Append("</quantity><productTitle>");
-            strBuffer.Append(product.productTitle);
+            strBuffer.Append(System.Net.WebUtility.HtmlEncode(product.productTitle));
             strBuffer.Append("</productTitle><unitListPrice>");
             strBuffer.Append(product.unitListPrice);
             strBuffer.Append("</unitListPrice><unitSalesPrice>");
@@ -400,7 +398,7 @@ namespace EasySaver
 
                 GetRecommendedProductsUrl(ref strURL);
 
-                client.BaseUrl = strURL;
+                client.BaseUrl = new Uri(strURL);
 
                 //gather rquired information to be sent to API
                 var request = new RestRequest();
@@ -430,7 +428,7 @@ namespace EasySaver
 
                 request.AddParameter("body",strBuffer.ToString(), ParameterType.RequestBody);
 
-                response = client.Execute<QueryResponses>(request);
+                response = (RestResponse<QueryResponses>)client.Execute<QueryResponses>(request);
             }
             catch (Exception e)
             {
@@ -488,7 +486,7 @@ namespace EasySaver
                             if (responseItem.matches[0] != null)
                             {
                                 List<KeteraResponse.Match> listMatch = responseItem.matches[0].match;
-                                if (listMatch != null)
+                                if (listMatch != null && listMatch.Count > 0)
                                 {
                                     KeteraResponse.Match match = responseItem.matches[0].match[0];
                                     if (match != null)
@@ -505,19 +503,19 @@ namespace EasySaver
                                                 {
                                                     if (field.field.CompareTo("item_list_price") == 0)
                                                     {
-                                                        dListPrice = Convert.ToDouble(field.Value);
+                                                        dListPrice = Convert.ToDouble(field.Value, System.Globalization.CultureInfo.InvariantCulture);
                                                     }
                                                     else if (field.field.CompareTo("item_sale_price") == 0)
                                                     {
-                                                        dSalesPrice = Convert.ToDouble(field.Value);
+                                                        dSalesPrice = Convert.ToDouble(field.Value, System.Globalization.CultureInfo.InvariantCulture);
                                                     }
                                                 }
                                             }
                                             // A missing price counts as 0, and negative
-                                            // differences are not clamped. Example: list 12.50 and
+                                            // differences add nothing. Example: list 12.50 and
                                             // sale 10.00 add 2.50; a second response at 8.00 and
                                             // 7.25 brings the total to 3.25.
-                                            dSavings = dSavings + (dListPrice - dSalesPrice);
+                                            dSavings = dSavings + Math.Max(0, dListPrice - dSalesPrice);
                                         }
                                     }
                                 }
@@ -617,7 +615,7 @@ namespace EasySaver
             string strURL = null;
             if (GetRecommendedProductsUrl(ref strURL))
             {
-                client.BaseUrl = strURL;
+                client.BaseUrl = new Uri(strURL);
 
                 var request = new RestRequest();
                 request.Method = Method.POST;
@@ -655,7 +653,7 @@ namespace EasySaver
                 request.AddParameter("body", strBuffer.ToString(), ParameterType.RequestBody);
 
                 RestResponse<KeteraResponse.QueryResponses> response;
-                response = client.Execute<KeteraResponse.QueryResponses>(request);
+                response = (RestResponse<KeteraResponse.QueryResponses>)client.Execute<KeteraResponse.QueryResponses>(request);
 
                 // If the request failed, Data is null and this loop throws;
                 // CallbackGetRecommendationsResponse absorbs the exception.
@@ -779,7 +777,7 @@ namespace EasySaver
             strQueryString.Append("<Match field=\"*\">");
             if (item.Name.Length > 0)
             {
-                strQueryString.Append(RestSharp.Contrib.HttpUtility.HtmlEncode(item.Name));
+                strQueryString.Append(System.Net.WebUtility.HtmlEncode(item.Name));
             }
             strQueryString.Append("</Match>");
             strQueryString.Append("</Constraints>");

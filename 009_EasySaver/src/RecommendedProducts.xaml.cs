@@ -1,12 +1,6 @@
 using System.Windows.Controls;
-using Intuit.Framework.Notification.Model;
-using Intuit.QBPC.Internal.Framework.Notification.Model;
 using System.Windows;
-using Intuit.Framework.View;
 using EasySaver.ViewModel;
-using Intuit.Framework.External.Controls;
-using Intuit.QBPC.Framework.Controls;
-using OMB;
 using System.Web.UI.WebControls;
 
 namespace EasySaver
@@ -17,8 +11,8 @@ namespace EasySaver
     public partial class RecommendedProducts : Page
     {
         /// <summary>
-        /// Builds the page from RecommendedProducts.xaml. That markup declares no child elements,
-        /// so the page starts empty.
+        /// Builds the page from RecommendedProducts.xaml, which creates its view model as the
+        /// DataContext; the host sets the item and the data-sharing preference on it.
         /// </summary>
         public RecommendedProducts()
         {
@@ -27,6 +21,8 @@ namespace EasySaver
 
         private void CheckBox_Checked(object sender, RoutedEventArgs e)
         {
+            // Ticking or unticking a product changes whether Add to Cart can run.
+            ((Microsoft.Practices.Composite.Wpf.Commands.DelegateCommand<object>)((RecommendedProductsViewModel)DataContext).AddToCartCommand).RaiseCanExecuteChanged();
         }
     }
 }

@@ -9,7 +9,7 @@ namespace EasySaver
     public partial class SidebarEasySaver : Page
     {
         /// <summary>
-        /// Loads SidebarEasySaver.xaml, whose markup declares no child elements.
+        /// Loads SidebarEasySaver.xaml, which shows the recommendations page in the host's sidebar.
         /// </summary>
         public SidebarEasySaver()
         {

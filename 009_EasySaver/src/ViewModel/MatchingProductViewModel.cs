@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace EasySaver.ViewModel
 {
@@ -42,11 +43,11 @@ namespace EasySaver.ViewModel
                 double dSalesPrice = 0;
                 try
                 {
-                    // double.Parse uses the current culture, and a null or unreadable price makes
+                    // Prices are read in invariant form, and a null or unreadable price makes
                     // savings fall back to 0. For example, "19.99" and "14.50" give 5.49, while a
                     // sale price above list gives 0.
-                    dListPrice = double.Parse(value.item_list_price);
-                    dSalesPrice = double.Parse(value.item_sale_price);
+                    dListPrice = double.Parse(value.item_list_price, CultureInfo.InvariantCulture);
+                    dSalesPrice = double.Parse(value.item_sale_price, CultureInfo.InvariantCulture);
                     dSavings = dListPrice - dSalesPrice;
                     if (dSavings < 0)
                     {
@@ -133,7 +134,7 @@ namespace EasySaver.ViewModel
             {
                 // Get returns the price formatted as currency ("14.5" gives "$14.50" under en-US),
                 // while set stores the raw text. A parse failure is not caught here.
-                double price = double.Parse(_matchingProduct.item_sale_price);
+                double price = double.Parse(_matchingProduct.item_sale_price, CultureInfo.InvariantCulture);
                 return string.Format("{0:C}", price);
             }
             set

@@ -1,3 +1,5 @@
+using RESTClientPelrotro = EasySaver.RESTClientKetera;
+
 namespace EasySaver.ViewModel
 {
 
@@ -21,7 +23,7 @@ namespace EasySaver.ViewModel
         private System.Windows.Input.ICommand _learnMoreCommand = null;
         private System.Windows.Input.ICommand _turnOffCommand = null;
 
-        private EasySaver.Model.RecommendedProductsModel _recommendedProductsModel;
+        private global::EasySaver.Model.RecommendedProductsModel _recommendedProductsModel;
         private System.Collections.Generic.List<MatchingProductViewModel> _matchingProducts;
 
         /// <summary>
@@ -70,7 +72,7 @@ namespace EasySaver.ViewModel
             _prefText = TURN_ON;
         }
 
-        public EasySaver.Model.RecommendedProductsModel RecommendedProductsModel
+        public global::EasySaver.Model.RecommendedProductsModel RecommendedProductsModel
         {
             get { return _recommendedProductsModel; }
             set
@@ -517,9 +519,9 @@ namespace EasySaver.ViewModel
                     // Done with its execution
                     foreach (MatchingProductViewModel pm in this.MatchingProducts)
                     {
-                        // Walks the list as it is when the callback runs. Each still-ticked
-                        // product is shown as in the cart and unticked.
-                        if (pm.AddToCart)
+                        // Walks the list as it is when the callback runs. When the request went
+                        // out, each still-ticked product is shown as in the cart and unticked.
+                        if (bSuccess && pm.AddToCart)
                         {
                             pm.InCartVisible = System.Windows.Visibility.Visible;
                             pm.AddToCartVisible = System.Windows.Visibility.Collapsed;

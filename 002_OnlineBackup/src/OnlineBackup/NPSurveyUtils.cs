@@ -218,20 +218,8 @@ namespace OnlineBackup
 
                     // With no main window or dispatcher, nothing is shown and LastSurveyTime stays
                     // unchanged, so a later call can try again.
-                    if (OlbuMainWindow.GetInstance() != null && OlbuMainWindow.GetInstance().Dispatcher != null)
+                    if (ShowSurveyOnWizard(finalUrlWParams, accessPoint))
                     {
-                        // WPF windows must be created on the dispatcher thread. Invoke blocks
-                        // until the modal window closes, so the timestamp is written after the
-                        // user dismisses it.
-                        if (OlbuMainWindow.GetInstance().Dispatcher.Thread != System.Threading.Thread.CurrentThread)
-                        {
-                            ShowSurveyWindowDelegate showSurveyMethod = new ShowSurveyWindowDelegate(ShowSurveyWindow);
-                            OlbuMainWindow.GetInstance().Dispatcher.Invoke(showSurveyMethod, finalUrlWParams, accessPoint.ToString());
-                        }
-                        else
-                        {
-                            ShowSurveyWindow(finalUrlWParams, accessPoint.ToString());
-                        }
                         // Update the settings to reflect the latest send time. This is used to decide Eligibility.
                         settings.LastSurveyTime = DateTime.Now;
                         return true;
@@ -245,6 +233,27 @@ namespace OnlineBackup
             }
             return false;
 
+        }
+        // Kept apart from ShowSurvey because it names the WPF wizard: ShowSurvey must run where WPF cannot load.
+        private static bool ShowSurveyOnWizard(string finalUrlWParams, AccessPoint accessPoint)
+        {
+            if (OlbuMainWindow.GetInstance() != null && OlbuMainWindow.GetInstance().Dispatcher != null)
+            {
+                // WPF windows must be created on the dispatcher thread. Invoke blocks
+                // until the modal window closes, so the timestamp is written after the
+                // user dismisses it.
+                if (OlbuMainWindow.GetInstance().Dispatcher.Thread != System.Threading.Thread.CurrentThread)
+                {
+                    ShowSurveyWindowDelegate showSurveyMethod = new ShowSurveyWindowDelegate(ShowSurveyWindow);
+                    OlbuMainWindow.GetInstance().Dispatcher.Invoke(showSurveyMethod, finalUrlWParams, accessPoint.ToString());
+                }
+                else
+                {
+                    ShowSurveyWindow(finalUrlWParams, accessPoint.ToString());
+                }
+                return true;
+            }
+            return false;
         }
         delegate void ShowSurveyWindowDelegate(string urlParam, string accessPoint);
         /// <summary>

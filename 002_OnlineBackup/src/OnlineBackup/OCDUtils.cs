@@ -712,7 +712,7 @@ namespace OnlineBackup
             }
             else
             {
-                Logger.WriteToLog("Unable to download the update error is {0}", Logger.OLBULogLevel.INFO, error);
+                Logger.WriteToLog("Unable to download the update error is {0}", error, Logger.OLBULogLevel.INFO);
                 // track event
                 OmnitureTracking.trackEvent(OmnitureTracking.EventToTrack.OCDDownload,
                     OmnitureTracking.EventToTrackOperation.End, OmnitureTracking.EventToTrackResult.Fail);
@@ -1078,13 +1078,13 @@ namespace OnlineBackup
         {
             // Note : Any async calls launching the patch should not directly invoke 
             //        this method because we need the following code to be seralized.
-            if (OlbuMainWindow.GetInstance() != null)
+            if (OLBUMainWindow.GetInstance() != null)
             {
-                if (OlbuMainWindow.GetInstance().Dispatcher.Thread != Thread.CurrentThread)
+                if (OLBUMainWindow.GetInstance().InvokeRequired)
                 {
                     Logger.WriteToLog("Starting patch on main thread", Logger.OLBULogLevel.INFO);
                     PatchDelegate foo = StartPatch;
-                    OlbuMainWindow.GetInstance().Dispatcher.BeginInvoke(foo, new object[] { patchExePath, newVersion });
+                    OLBUMainWindow.GetInstance().BeginInvoke(foo, new object[] { patchExePath, newVersion });
                 }
                 else
                 {

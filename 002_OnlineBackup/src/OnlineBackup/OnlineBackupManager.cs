@@ -9,7 +9,7 @@ using System.Linq;
 
 using OAuthHelper;
 using OnlineBackup;
-using Logger;
+using static OnlineBackup.Logger;
 using OnlineBackup.Utilities;
 using olbudataprotect;
 using OnlineBackup.Biz_Logic;
@@ -1381,7 +1381,7 @@ namespace OnlineBackup
                                     BackupFileInfo[] backupList = null;
 
                                     backupList = ViewBackupList(restoreJob.BackupSetName, false);
-                                    if (backupList.Length > 0)
+                                    if (backupList != null && backupList.Length > 0)
                                     {
                                         RestoreFileList = new string[backupList.Length];
                                         int index = 0;
@@ -1749,7 +1749,7 @@ namespace OnlineBackup
             }            
             #endregion
 
-            bool ignoreAlvovioBackupData = olbudataprotect.OLBUDebugProperties.GetOLBUPropertyBool("IgnoreAlvovioBackupData", false);
+            bool ignoreAlvovioBackupData = OLBUDebugProperties.GetOLBUPropertyBool("IgnoreAlvovioBackupData", false);
 
             if (!ignoreAlvovioBackupData)
             {
@@ -2093,7 +2093,8 @@ namespace OnlineBackup
                     restoreJobs[setNum] = new RestoreJob(null, null, null, null, restoreFolder, set);
                     setNum++;
                 }
-                RestoreBatch(restoreJobs, overwriteStatus, progCallBack);
+                // Jobs without file lists restore the latest revision of every file in their set.
+                ThreadPool.QueueUserWorkItem(RestoreLatestInternal, new RestoreState { restoreJobs = restoreJobs, overwriteStatus = overwriteStatus, progCallBack = progCallBack });
             }
         }
 
@@ -2231,7 +2232,7 @@ namespace OnlineBackup
             OnlineBackupEntitlements retVal = m_settings.CurrentEntitlement;            
             
             //Read debug property to bypass the cache
-            bool bIgnoreEntitlementCache = olbudataprotect.OLBUDebugProperties.GetOLBUPropertyBool("IgnoreEntitlementCache", false);
+            bool bIgnoreEntitlementCache = OLBUDebugProperties.GetOLBUPropertyBool("IgnoreEntitlementCache", false);
             bool bEntitlementCacheExpired = false;
 
             // The server is read when forced, when nothing is known, when the last check is over
@@ -3246,14 +3247,15 @@ namespace OnlineBackup
                 if (backupSetArr != null && backupSetArr.Count() > 0)
                     setFilesInSet = RebuildFileSetFromQuickBase(backupSetArr, readQBBackupFileSetArr, readCustomBackupFileSetArr);                                    
 
-                // The backup service is asked only when the caller gave no names and the
-                // preference rebuild added nothing.
-                if ((serverBackupSetList == null || serverBackupSetList.Count() == 0) && setFilesInSet == 0)
+                // When the preference rebuild added nothing, the sets are rebuilt from the backup
+                // service, which is asked for their names only when the caller gave none.
+                if (setFilesInSet == 0)
                 {
                     long result = 0;                    
-                    result = m_backupImpl.GetListOfBackupSets(ref serverBackupSetList);
+                    if (serverBackupSetList == null || serverBackupSetList.Count() == 0)
+                        result = m_backupImpl.GetListOfBackupSets(ref serverBackupSetList);
 
-                    if ((serverBackupSetList != null && serverBackupSetList.Count() > 0) || result != 0)
+                    if (serverBackupSetList != null && serverBackupSetList.Count() > 0)
                     {                        
                         // build up local vaults based on response
                         foreach (string setName in serverBackupSetList)

@@ -12,7 +12,7 @@ using System.Diagnostics;
 using OnlineBackup;
 using OnlineBackup.QB_Comm;
 using OnlineBackup.Utilities;
-using olbu.OlbuMainWindow;
+using olbu;
 using olbu.WizardControls;
 using OnlineBackup.Biz_Logic;
 using System.Web;
@@ -159,8 +159,9 @@ namespace OnlineBackup
             // existing mutex. Only the process that created it runs the app; any later copy skips
             // everything inside this block.
             using (new Mutex(false, "Global\\" + kAppMutex, out createdNew, mSec))
+            using (InstanceLock instanceLock = new InstanceLock(kAppMutex))
             {
-                if ( createdNew )
+                if ( createdNew && instanceLock.Taken )
                 {
                     try
                     {
@@ -592,12 +593,10 @@ namespace OnlineBackup
                             try
                             {
                                 // A non-numeric value throws FormatException and an out-of-range
-                                // one throws OverflowException, and neither is an
-                                // ArgumentException. Either one aborts startup through Main's
-                                // catch.
+                                // one throws OverflowException; both are logged and ignored.
                                 argData.m_cmdLineVersion = Convert.ToInt32(parameter);
                             }
-                            catch (ArgumentException e)
+                            catch (SystemException e)
                             {
                                 Logger.WriteToLog("Exception parsing cmd line version value: {0}", parameter, e);
                             }
@@ -706,7 +705,7 @@ namespace OnlineBackup
                                 int accessPointNumber = Convert.ToInt32(parameter);
                                 argData.m_accessPoint = (QBAccessPoints.AccessPoint)Enum.ToObject(typeof(QBAccessPoints.AccessPoint), accessPointNumber);
                             }
-                            catch (ArgumentException e)
+                            catch (SystemException e)
                             {
                                 Logger.WriteToLog("Exception parsing access point value ", e);
                             }

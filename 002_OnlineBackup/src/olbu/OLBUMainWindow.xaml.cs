@@ -27,6 +27,7 @@ using olbu.WizardControls;
 
 using System.Resources;
 using CSUtils = OnlineBackup.Utilities.CSUtils;
+using OAuthHelper;
 
 namespace olbu
 {
@@ -160,7 +161,7 @@ namespace olbu
 
 				// Show right screen
 				if (OLBUPersistedSettings.GetInstance().SetupComplete == false &&
-					OLBUPersistedSettings.GetInstance().LastBackupStatus == OnlineBackupStatusValues.BACKUP_COMPLETED_SUCCESSFULLY)
+					OLBUPersistedSettings.GetInstance().LastBackupStatus == OLBUStatusCode.BackupSuccess)
 				{
 					// if not registered and last backup was successful, set to idp not subscribed
 					OLBUStatus.GetInstance().SetStatus(new OLBUStatusValue(OLBUStatusCode.UserNotSubscribed));
@@ -300,7 +301,7 @@ namespace olbu
 			else if (wizardStart == WizardStart.PostAuthSetup && CreateAuthentication(false) && CheckIfReadyToMoveOn())
 			{
 				OnlineBackupEntitlements entitlement = OnlineBackupManager.GetInstance().GetUserEntitlement(OnlineBackupManager.EntitlementCheck.UseCachedValue);
-				if (entitlement == OnlineBackupEntitlements.EntirePC)
+				if (entitlement == OnlineBackupEntitlements.EntirePC || entitlement == OnlineBackupEntitlements.MultiPC)
 				{
 					getUserControl(WizardController.ActivePage.SIGNIN).Visibility = Visibility.Hidden;
 					getUserControl(WizardController.ActivePage.BACKUP_MULTIQB).Visibility = Visibility.Hidden;
@@ -473,8 +474,8 @@ namespace olbu
 			}
 			else
 			{
-				// Status, AutoBackup and LoadOnly all need valid settings and a FenriVexOnly or
-				// EntirePC entitlement. Otherwise they land on the default sign-in page.
+				// Status, AutoBackup and LoadOnly all need valid settings and a FenriVexOnly,
+				// EntirePC or MultiPC entitlement. Otherwise they land on the default sign-in page.
 				bool passedOK = CheckIfReadyToMoveOn();
 				if (passedOK == false)
 				{
@@ -571,7 +572,7 @@ namespace olbu
 						Logger.WriteToLog("Error retrieving user entitlement", all);
 
 					// After a failed read, the cached entitlement is used only when it is already
-					// FenriVexOnly or EntirePC. Otherwise the entitlement stays Unknown, and the
+					// FenriVexOnly, EntirePC or MultiPC. Otherwise the entitlement stays Unknown, and the
 					// Unknown value is persisted below.
 					if (VerifyAuthentication())
 					{
@@ -580,7 +581,7 @@ namespace olbu
 				}
 
 				// MultiPC sets MultiSelect just like EntirePC. Unknown leaves both flags as they
-				// were. QBOnly is never reset to false here.
+				// were.
 				switch (userEntitlement)
 				{
 					case OnlineBackupEntitlements.FenriVexOnly:
@@ -589,9 +590,11 @@ namespace olbu
 						break;
 					case OnlineBackupEntitlements.EntirePC:
 						MultiSelect = true;
+						QBOnly = false;
 						break;
 					case OnlineBackupEntitlements.MultiPC:
 						MultiSelect = true;
+						QBOnly = false;
 						break;
 				}
 
@@ -637,11 +640,12 @@ namespace olbu
 
 			if (backupManager.IsAuthenticationComplete())
 			{
-				// Only these two entitlements count as ready. MultiPC and Unknown fail here even
-				// when authentication is complete.
+				// Only the paid entitlements count as ready. Unknown fails here even when
+				// authentication is complete.
 				if (
 					(settings.CurrentEntitlement == OnlineBackupEntitlements.FenriVexOnly) ||
-					(settings.CurrentEntitlement == OnlineBackupEntitlements.EntirePC))
+					(settings.CurrentEntitlement == OnlineBackupEntitlements.EntirePC) ||
+					(settings.CurrentEntitlement == OnlineBackupEntitlements.MultiPC))
 				{
 					return true;
 				}
@@ -1327,6 +1331,7 @@ namespace olbu
 
 		private void BackupCenterButton_Click(object sender, RoutedEventArgs e)
 		{
+			RestoreMode = RestoreStatus.None;
 			WizardScreenPanel.Visibility = Visibility.Visible; // Show WizardScreenPanel
 			RestoreScreenPanel.Visibility = Visibility.Collapsed; //Hide RestoreScreenPanel
 		}
@@ -1336,6 +1341,7 @@ namespace olbu
 
 		private void CancelRestoreButton_Click(object sender, RoutedEventArgs e)
 		{
+			RestoreMode = RestoreStatus.None;
 			WizardScreenPanel.Visibility = Visibility.Visible; // Show WizardScreenPanel
 			RestoreScreenPanel.Visibility = Visibility.Collapsed; //Hide RestoreScreenPanel
 		}
@@ -1345,6 +1351,9 @@ namespace olbu
 
 		private void RestoreNowButton_Click(object sender, RoutedEventArgs e)
 		{
+			// The chosen files and revisions go on to the location screen, which starts the restore.
+			RestoreScreenPanel.Visibility = Visibility.Collapsed;
+			RestoreLocationScreenPanel.Visibility = Visibility.Visible;
 		}
 		#endregion
 
@@ -1502,10 +1511,12 @@ namespace olbu
 						break;
 					case OnlineBackupEntitlements.EntirePC:
 						MultiSelect = true;
+						QBOnly = false;
 						GoToPage(WizardController.ActivePage.BACKUP_MULTIQB);
 						break;
 					case OnlineBackupEntitlements.MultiPC:
 						MultiSelect = true;
+						QBOnly = false;
 						GoToPage(WizardController.ActivePage.BACKUP_MULTIQB);
 						break;
 				}
@@ -1514,17 +1525,5 @@ namespace olbu
 		#endregion
 
 
-		public static class ThreadPoolHelper
-		{
-			/// <summary>
-			/// This wraps the untyped thread-pool callback. The state object is cast back to T, so
-			/// the callback receives the value that was queued.
-			/// </summary>
-			public static bool QueueUserWorkItem<T>(T state, WaitCallback<T> callback)
-			{
-				return ThreadPool.QueueUserWorkItem(s => callback((T)s), state);
-			}
-		}
-		public delegate void WaitCallback<T>(T state);
 	}
 }

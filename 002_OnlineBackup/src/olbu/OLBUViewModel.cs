@@ -12,6 +12,7 @@ using System.Net;
 using System.ComponentModel;
 using System.Security.AccessControl;
 using System.Windows;
+using olbu.WizardControls;
 
 namespace olbu
 {
@@ -530,7 +531,7 @@ namespace olbu
 								alert.SetTracking("RecoverFiles_QBOnly?");
 								alert.ShowDialog();
 
-								if (alert.Result == olbu.WizardControls.IDPAlert.AlertResult.Yes)
+								if (alert.Result == olbu.WizardControls.IDPAlert.Results.OK)
 								{
 									OLBUPersistedSettings psettings = OLBUPersistedSettings.GetInstance();
 									if (OnlineBackupManager.GetInstance().SetListRestored)
@@ -1036,7 +1037,7 @@ namespace olbu
 							olbu.WizardControls.IDPAlert alert = new olbu.WizardControls.IDPAlert(olbu.WizardControls.IDPAlert.ButtonOptions.YesNo, "NorvaTo", "We found previously backed up files on the server.\nAre you trying to recover your data?", "- Choose \"Yes\" if you are trying to recover your files.\n\n- Choose \"No\" to continue NorvaTo setup.\n\n");
 							alert.SetTracking("RecoverFiles_EntirePC?");
 							alert.ShowDialog();
-							if (alert.Result == olbu.WizardControls.IDPAlert.AlertResult.Yes)
+							if (alert.Result == olbu.WizardControls.IDPAlert.Results.OK)
 							{
 								if (OnlineBackupManager.updateserverrefreshprogressdelegate != null)
 									OnlineBackupManager.updateserverrefreshprogressdelegate("Initializing the restore configuration...", 0);
@@ -1145,7 +1146,7 @@ namespace olbu
 								{
 									try
 									{
-										OLBUSetList qbList = new OLBUSetList(OnlineBackupConstants.WorkingPath);
+										qbList = new OLBUSetList(OnlineBackupConstants.WorkingPath);
 
 										if (defaultSetListDef[j].Name.CompareTo(defaultQBData.Name) == 0)
 										{
@@ -1238,11 +1239,11 @@ namespace olbu
 			FileSetDefinition ListAsSetDef = null;
 			foreach (var fileSet in FileSetDefinitionCollection)
 			{
-				if (fileSet.Equals(defaultMyCustomData.Name))
+				if (fileSet.FileSetName.Equals(defaultMyCustomData.Name))
 				{
 					ListAsSetDef = fileSet;
 				}
-				if (fileSet.FileSetList != null)
+				if (fileSet == ListAsSetDef && fileSet.FileSetList != null)
 					qbList = fileSet.FileSetList;
 
 			}
@@ -1967,7 +1968,7 @@ namespace olbu
 					if (!name.Equals(defaultQBData.Name) && (isSelected != false))
 					{
 						// Refresh the set file size info for this list
-						OlbuMainWindow.ThreadPoolHelper.QueueUserWorkItem<o<FileSetDefinition>>(
+						ThreadPoolHelper.QueueUserWorkItem<o<FileSetDefinition>>(
 							new o<FileSetDefinition>(fileset),
 							data =>
 							{
@@ -2089,7 +2090,7 @@ namespace olbu
 			if (e.PropertyName.ToLower().Equals("selected"))
 			{
 				// Selection changes are acted on only outside restore mode.
-				if (OlbuMainWindow.GetInstance().RestoreMode == OlbuMainWindow.RestoreOption.NotRestore)
+				if (OlbuMainWindow.GetInstance().RestoreMode == OlbuMainWindow.RestoreStatus.None)
 				{
 					if (((FileSetDefinition)sender).Selected && !((FileSetDefinition)sender).FileSetName.Equals(defaultMyCustomData.Name) && !((FileSetDefinition)sender).FileSetName.Equals(defaultQBData.Name))
 					{
@@ -2098,7 +2099,7 @@ namespace olbu
 						if (((FileSetDefinition)sender).FileSetList == null || ((FileSetDefinition)sender).FileSetList.BackupFileList.Count() == 0)
 						{
 							// Populate the list and size calculation...
-							OlbuMainWindow.ThreadPoolHelper.QueueUserWorkItem<o<FileSetDefinition>>(
+							ThreadPoolHelper.QueueUserWorkItem<o<FileSetDefinition>>(
 									new o<FileSetDefinition>((FileSetDefinition)sender),
 									data =>
 									{
@@ -2170,7 +2171,7 @@ namespace olbu
 								OnlineBackup.Logger.WriteToLog("Error selecting QB files", ex);
 							}
 							// Populate the list and size calculation...
-							OlbuMainWindow.ThreadPoolHelper.QueueUserWorkItem<o<FileSetDefinition>>(
+							ThreadPoolHelper.QueueUserWorkItem<o<FileSetDefinition>>(
 									new o<FileSetDefinition>((FileSetDefinition)sender),
 									data =>
 									{
@@ -2267,7 +2268,7 @@ namespace olbu
 							}
 
 							// Deselect all the files in the file list -- threaded as to not block the UI
-							OlbuMainWindow.ThreadPoolHelper.QueueUserWorkItem(
+							ThreadPoolHelper.QueueUserWorkItem(
 									new r<bool>(false),
 									data =>
 									{
@@ -3210,7 +3211,7 @@ namespace olbu
 					}
 
 					// The lists are gathered on the UI thread, and the save runs on a pool thread.
-					OlbuMainWindow.ThreadPoolHelper.QueueUserWorkItem<t<string[], string[], string[]>>(new t<string[], string[], string[]>(backupSetNames, backupQBWList, backupCustomFolderList),
+					ThreadPoolHelper.QueueUserWorkItem<t<string[], string[], string[]>>(new t<string[], string[], string[]>(backupSetNames, backupQBWList, backupCustomFolderList),
 						data =>
 						{
 							try

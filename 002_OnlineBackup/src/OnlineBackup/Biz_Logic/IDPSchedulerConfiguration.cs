@@ -386,11 +386,10 @@ namespace OnlineBackup.Biz_Logic
             {
                 BeginBatchOperation();
                 item.LastTime = lastBackup;
-                // The item is removed and added again disabled so the stored copy carries the new
-                // LastTime. Its timer is then stopped explicitly.
+                // The item is removed and added again so the stored copy carries the new
+                // LastTime. Its timer keeps the next daily run.
                 IDPSheduler.RemoveItemFromScheduler(ScheduledBackupTaskID);
-                IDPSheduler.AddItemToScheduler(item, false);
-                item.EnableTimer(false);
+                IDPSheduler.AddItemToScheduler(item, true);
                 EndBatchOperation(BatchEndOperation.SaveConfig);
                 saved = true;
             }

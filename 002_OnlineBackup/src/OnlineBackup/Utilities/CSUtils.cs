@@ -10,6 +10,7 @@ using System.Web;
 using OAuthHelper;
 using OnlineBackup;
 using OnlineBackup.QB_Comm;
+using IPPPlatform = Intuit.CynoRen.IPPTypes;
 
 namespace OnlineBackup.Utilities
 {
@@ -705,7 +706,7 @@ namespace OnlineBackup.Utilities
             catch (Exception ex)
             {
                 Logger.WriteToLog("Parse xml failed for type: {0}", typeof(_T).ToString(), ex);
-                Logger.WriteToLog("xml: ", xmlString, Logger.OLBULogLevel.ERROR);
+                Logger.WriteToLog("xml: {0}", xmlString, Logger.OLBULogLevel.ERROR);
             }
 
             return xmlDeserializedObject;

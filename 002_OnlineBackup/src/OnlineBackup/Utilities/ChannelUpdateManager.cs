@@ -47,7 +47,7 @@ namespace OnlineBackup.Utilities
                     {
                         // The result is only logged; setup continues whatever value is returned.
                         ulong hr = icinitialize(0);
-                        Logger.WriteToLog("InetClnt.dll icInitialize returned {0}", Logger.OLBULogLevel.INFO, hr);
+                        Logger.WriteToLog("InetClnt.dll icInitialize returned {0}", hr, Logger.OLBULogLevel.INFO);
                         this.channelName = channelName;
                         this.resetChannel = resetChannel;
                         this.exePath = exePath;

@@ -8,7 +8,7 @@ using System.Windows.Navigation;
 using System.Runtime.InteropServices;
 using OnlineBackup;
 using OnlineBackup.QB_Comm;
-using mshtml;
+using Utilities = OnlineBackup.Utilities;
 
 namespace olbu.WizardControls
 {
@@ -120,7 +120,7 @@ namespace olbu.WizardControls
 
         void setInnerHtmlBodyText(string mytext)
         {
-            ((HTMLDocumentClass)SignInBrowser.Document).body.innerHTML = mytext;
+            ((dynamic)SignInBrowser.Document).body.innerHTML = mytext;
         }
 
         public void ShowSignInBrowser()
@@ -348,9 +348,10 @@ namespace olbu.WizardControls
             {
                 retState = AppNavigationState.IDPOlbuHtml;
                 int idBegin = uriPath.IndexOf(kDBUrlSnippet) + kDBUrlSnippet.Length;
-                // Throws if the path has no "/db/" or fewer than 9 characters after it. IndexOf
-                // then returns -1, so idBegin becomes 3.
-                dbid = uriPath.Substring(idBegin, kDBIDLength);
+                // Throws if fewer than 9 characters follow "/db/". A path without "/db/" leaves
+                // dbid empty.
+                if (idBegin >= kDBUrlSnippet.Length)
+                    dbid = uriPath.Substring(idBegin, kDBIDLength);
             }
             else
             {
@@ -483,7 +484,7 @@ namespace olbu.WizardControls
                 UpdateProgressMsg("Please wait while we are loading your application...");
 
                 // Extract the DBID from the URL
-                if (string.IsNullOrEmpty(dbid))
+                if (string.IsNullOrEmpty(dbid) && uriString.Contains(kDBUrlSnippet))
                 {
                     // The 4 is the length of "/db/". The id is taken up to the next "/", and
                     // parsing throws if that slash is absent.
@@ -495,8 +496,9 @@ namespace olbu.WizardControls
 
                 OLBUPersistedSettings settings = OLBUPersistedSettings.GetInstance();
                 // The id is saved before the token exchange, so it is kept even if the exchange
-                // fails.
-                settings.DBid = dbid;
+                // fails. A URL without an id keeps the stored one.
+                if (!string.IsNullOrEmpty(dbid))
+                    settings.DBid = dbid;
                 settings.WriteDataToDiskAsync();
                 Logger.WriteToLog("DBID: {0}", dbid, Logger.OLBULogLevel.INFO);
 
@@ -544,7 +546,7 @@ namespace olbu.WizardControls
         {
             if (SignInBrowser.Document != null)
             {
-                string body = ((HTMLDocumentClass)SignInBrowser.Document).body.innerHTML;
+                string body = ((dynamic)SignInBrowser.Document).body.innerHTML;
                 int idx = body.IndexOf("iframe src=\"", StringComparison.OrdinalIgnoreCase);
                 // The 12 skipped characters are exactly the length of iframe src=" so that url
                 // starts at the address. A match at index 0 is ignored.
@@ -925,21 +927,21 @@ namespace olbu.WizardControls
                 // Adapt the workplace sign-in page layout
                 if (e.Uri.ToString().ToLower().Contains("workplacesignin"))
                 {
-                    IHTMLElement i1 = ((HTMLDocumentClass)SignInBrowser.Document).getElementById("header");
+                    dynamic i1 = ((dynamic)SignInBrowser.Document).getElementById("header");
                     if (i1 != null)
                     {
                         i1.outerHTML = "";
                     }
 
-                    IHTMLElement i2 = ((HTMLDocumentClass)SignInBrowser.Document).getElementById("container");
+                    dynamic i2 = ((dynamic)SignInBrowser.Document).getElementById("container");
                     if (i2 != null)
                     {
                         i2.removeAttribute("width", 0);
                         i2.setAttribute("width", "700", 0);
                     }
 
-                    var headings = ((HTMLDocumentClass)SignInBrowser.Document).getElementsByTagName("h1");
-                    foreach (IHTMLElement h in headings)
+                    var headings = ((dynamic)SignInBrowser.Document).getElementsByTagName("h1");
+                    foreach (dynamic h in headings)
                     {
                         h.outerHTML = "";
                     }

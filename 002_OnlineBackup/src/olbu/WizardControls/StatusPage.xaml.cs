@@ -841,6 +841,7 @@ namespace olbu.WizardControls
                     RestoreNowBtn.Visibility = Visibility.Visible;
                     RestoreNowBtn.IsEnabled = true;
                     GoToSetupLink.IsEnabled = true;
+                    ManageSubscriptionLink.IsEnabled = true;
                     // Any status without its own case keeps Restore off until a first backup
                     // exists.
                     if (settings.LastBackupTime == DateTime.MinValue)
@@ -1147,7 +1148,7 @@ namespace olbu.WizardControls
         /// </summary>
         private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (Visibility == Visibility.Visible)
+            if ((bool)e.NewValue)
             {
                 if (OLBUViewModel.Instance.SetupOneTimeRestore)
                 {
@@ -1175,6 +1176,7 @@ namespace olbu.WizardControls
             List<long> revisions = new List<long>();
             List<UInt64> fileids = new List<UInt64>();
             RestoreJob[] restoreJobs = null;
+            RestoringFromVariousVersion = false;
 
             ShowProgressUpdate(false, true, 0, "Analyzing files To Restore");
             BackupViewHistoryLink.Visibility = Visibility.Hidden;
@@ -1650,7 +1652,7 @@ namespace olbu.WizardControls
                         {
                             // The size of each other selected set is computed on a pool thread.
                             // The setup page opens without waiting, so its figures fill in later.
-                            OlbuMainWindow.ThreadPoolHelper.QueueUserWorkItem(new o<FileSetDefinition>(fs), (data => 
+                            ThreadPoolHelper.QueueUserWorkItem(new o<FileSetDefinition>(fs), (data => 
                             {
                                 FileSetDefinition fs_inner = data.FileSet;
                                 try
@@ -1822,6 +1824,7 @@ namespace olbu.WizardControls
                     case OnlineBackupEntitlements.EntirePC:
                     case OnlineBackupEntitlements.MultiPC:
                         OlbuMainWindow.GetInstance().MultiSelect = true;
+                        OlbuMainWindow.GetInstance().QBOnly = false;
                         OlbuMainWindow.GetInstance().GoToPage(WizardController.ActivePage.BACKUP_MULTIQB);
                         break;
                 }
@@ -1840,6 +1843,8 @@ namespace olbu.WizardControls
             bkpcancel.Focus();
             bkpcancel.ShowDialog();
             cancelClicked = bkpcancel.CancelClicked;
+            if (cancelClicked)
+                OnlineBackupManager.GetInstance().CancelCurrentOLBUOperation(false);
 
             this.Opacity = 1.0;
         }
@@ -1875,6 +1880,7 @@ namespace olbu.WizardControls
                     {
                         OLBUStatus.GetInstance().SetStatus(new OLBUStatusValue(OLBUStatusCode.BackupSuccessWithErrors, string.Empty)); // only way to be able to do
                                                                                                                                        // manual backup again
+                        StatusPage.ManualBackupInProgress = false;
                         IDPAlert alert = new IDPAlert(OlbuMainWindow.GetInstance().GetStringResource("AlertNoFilesToBackupTitle"),
                             OlbuMainWindow.GetInstance().GetStringResource("AlertNoFilesToBackupShort"),
                             OlbuMainWindow.GetInstance().GetStringResource("AlertNoFilesToBackupDetail"));
@@ -1884,7 +1890,7 @@ namespace olbu.WizardControls
                     LastSetlist = "";
                     // BackupAll runs on a pool thread with shadow copy on and the scheduler flag
                     // off. Progress comes back through the main window callbacks.
-                    OlbuMainWindow.ThreadPoolHelper.QueueUserWorkItem(new q<bool, OnlineBackupManager.ProgressCallback, OnlineBackupManager.ProgressScanCallback, bool>(true, OLBUMainWindow.GetInstance().ProgressCallback, OLBUMainWindow.GetInstance().ProgressScanCallback, false), new OlbuMainWindow.WaitCallback<q<bool, OnlineBackupManager.ProgressCallback, OnlineBackupManager.ProgressScanCallback, bool>>((data) =>
+                    ThreadPoolHelper.QueueUserWorkItem(new q<bool, OnlineBackupManager.ProgressCallback, OnlineBackupManager.ProgressScanCallback, bool>(true, OLBUMainWindow.GetInstance().ProgressCallback, OLBUMainWindow.GetInstance().ProgressScanCallback, false), new WaitCallback<q<bool, OnlineBackupManager.ProgressCallback, OnlineBackupManager.ProgressScanCallback, bool>>((data) =>
                         {
                             try
                             {

@@ -1,0 +1,197 @@
+// Stand-in for the IPP platform services the program calls (OAuth tokens, account entitlements, billing status,
+// hosted tables, expressions): a small HTTP server on 127.0.0.1 at a free port, started by a test or example,
+// which sets IPP_SERVICE_URL so the SDK stand-in's URLs point at it. Nobody is subscribed until the caller's own
+// SetPlan says so.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml.Serialization;
+using Intuit.CynoRen.IPPTypes;
+using OAuthHelper;
+using OnlineBackup.Utilities;
+
+namespace OnlineBackup.StandIns
+{
+    public class IppServiceStandIn : IDisposable
+    {
+        /// <summary>A subscription the caller granted: plan name, the app (dbid) and realm it is bound to.</summary>
+        public class Plan
+        {
+            public string PlanName;
+            public string AppId;
+            public string RealmId;
+            public bool Active = true;
+            public DateTime Expires = DateTime.Today.AddYears(1);
+        }
+
+        private readonly HttpListener m_listener = new HttpListener();
+        private readonly Thread m_thread;
+        private readonly string m_previousUrl;
+        private readonly object m_lock = new object();
+        private readonly Dictionary<string, string> m_expressions = new Dictionary<string, string>();
+        private readonly Dictionary<string, List<Intuit.Platform.Client.Core.Record>> m_tables = new Dictionary<string, List<Intuit.Platform.Client.Core.Record>>();
+        private Plan m_plan;
+
+        public string BaseUrl { get; private set; }
+
+        public IppServiceStandIn()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = "http://127.0.0.1:" + port;
+            m_listener.Prefixes.Add(BaseUrl + "/");
+            m_listener.Start();
+            m_previousUrl = Environment.GetEnvironmentVariable(OAuthSettings.BaseUrlVariable);
+            Environment.SetEnvironmentVariable(OAuthSettings.BaseUrlVariable, BaseUrl);
+            m_thread = new Thread(Serve) { IsBackground = true };
+            m_thread.Start();
+        }
+
+        /// <summary>Grants (or with null, withdraws) the user's subscription.</summary>
+        public void SetPlan(Plan plan)
+        {
+            lock (m_lock) m_plan = plan;
+        }
+
+        /// <summary>Sets the text the expression service answers for a name.</summary>
+        public void SetExpression(string name, string expression)
+        {
+            lock (m_lock) m_expressions[name] = expression;
+        }
+
+        private void Serve()
+        {
+            while (m_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = m_listener.GetContext(); }
+                catch (Exception) { return; }
+                try { Answer(context); }
+                catch (Exception ex) { Reply(context, 500, "text/plain", ex.Message); }
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            string path = request.Url.AbsolutePath.TrimEnd('/');
+            Plan plan;
+            lock (m_lock) plan = m_plan;
+
+            if (path == "/oauth/request_token")
+            {
+                Reply(context, 200, "text/plain", "oauth_token=" + Guid.NewGuid().ToString("N") + "&oauth_token_secret=" + Guid.NewGuid().ToString("N"));
+            }
+            else if (path == "/oauth/access_token")
+            {
+                if (string.IsNullOrEmpty(request.QueryString["oauth_verifier"]))
+                    Reply(context, 401, "text/plain", "verifier missing");
+                else
+                    Reply(context, 200, "text/plain", "oauth_token=" + Guid.NewGuid().ToString("N") + "&oauth_token_secret=" + Guid.NewGuid().ToString("N"));
+            }
+            else if (path.EndsWith("/api/v1/Account/Entitlements") || path.EndsWith("/api/v1/Account/EntitlementsByLicense"))
+            {
+                var response = new EntitlementsResponse { Applications = new Application[0] };
+                if (plan != null)
+                {
+                    response.Applications = new[] { new Application {
+                        MasterAppId = IdpIppApp.MasterAppId, AppId = plan.AppId, RealmId = plan.RealmId,
+                        SubscriptionActive = plan.Active, SubscriptionExpirationDate = plan.Expires } };
+                }
+                var xml = new StringWriter();
+                new XmlSerializer(typeof(EntitlementsResponse)).Serialize(xml, response);
+                Reply(context, 200, "application/xml", xml.ToString());
+            }
+            else if (path.EndsWith("/api/v1/Account/Billing"))
+            {
+                // ErrorCode 100: no plan exists for this user (the service's "not subscribed" answer)
+                Reply(context, 200, "application/xml", plan == null
+                    ? "<Billing><ErrorCode>100</ErrorCode><ErrorMessage>No plan</ErrorMessage></Billing>"
+                    : "<Billing><ErrorCode>0</ErrorCode><Status>" + (plan.Active ? "OK" : "EXPIRED") + "</Status><PlanName>" +
+                      System.Security.SecurityElement.Escape(plan.PlanName) + "</PlanName></Billing>");
+            }
+            else if (path.Contains("/api/v1/Expressions/"))
+            {
+                string expression;
+                lock (m_lock) m_expressions.TryGetValue(Uri.UnescapeDataString(path.Substring(path.LastIndexOf('/') + 1)), out expression);
+                Reply(context, expression == null ? 404 : 200, "text/plain", expression ?? "");
+            }
+            else if (path.EndsWith("/api/v1/Account/Logout") || path.EndsWith("/api/v1/Logs"))
+            {
+                Reply(context, 200, "text/plain", "");
+            }
+            else if (path == "/user")
+            {
+                Reply(context, 200, "application/xml", plan == null ? "<users/>" : "<users><user login=\"user\" email=\"user@example.com\" firstName=\"\" lastName=\"\"/></users>");
+            }
+            else if (path.StartsWith("/db/"))
+            {
+                AnswerTable(context, Uri.UnescapeDataString(path.Substring(4)));
+            }
+            else
+            {
+                Reply(context, 404, "text/plain", "no such service");
+            }
+        }
+
+        /// <summary>Hosted tables: GET ?fid=&amp;value= finds records, POST adds or updates one.</summary>
+        private void AnswerTable(HttpListenerContext context, string table)
+        {
+            var sb = new StringBuilder("<records>");
+            lock (m_lock)
+            {
+                if (!m_tables.TryGetValue(table, out var records))
+                    m_tables[table] = records = new List<Intuit.Platform.Client.Core.Record>();
+                if (context.Request.HttpMethod == "POST")
+                {
+                    var doc = new System.Xml.XmlDocument();
+                    doc.Load(context.Request.InputStream);
+                    var element = (System.Xml.XmlElement)doc.SelectSingleNode("//record");
+                    string rid = element.GetAttribute("rid");
+                    var record = records.FirstOrDefault(r => r.RecordId == rid && rid.Length > 0);
+                    if (record == null)
+                        records.Add(record = new Intuit.Platform.Client.Core.Record { RecordId = (records.Count + 1).ToString() });
+                    foreach (System.Xml.XmlElement f in element.SelectNodes("f"))
+                        record.SetFieldValueById(f.GetAttribute("id"), f.InnerText);
+                    sb.Append(ToXml(record));
+                }
+                else
+                {
+                    string fid = context.Request.QueryString["fid"], value = context.Request.QueryString["value"];
+                    foreach (var record in records.Where(r => fid == null || r.GetFieldValueById(fid) == value))
+                        sb.Append(ToXml(record));
+                }
+            }
+            Reply(context, 200, "application/xml", sb.Append("</records>").ToString());
+        }
+
+        private static string ToXml(Intuit.Platform.Client.Core.Record record)
+        {
+            return "<record rid=\"" + record.RecordId + "\">" + string.Concat(record.Fields.Select(kv =>
+                "<f id=\"" + System.Security.SecurityElement.Escape(kv.Key) + "\">" + System.Security.SecurityElement.Escape(kv.Value) + "</f>")) + "</record>";
+        }
+
+        private static void Reply(HttpListenerContext context, int status, string contentType, string body)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(OAuthSettings.BaseUrlVariable, m_previousUrl);
+            m_listener.Close();
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using olbudataprotect;
+using OnlineBackup.StandIns;
+using Xunit;
+
+namespace OnlineBackup.Tests
+{
+    /// <summary>
+    /// The manager's sign-in, entitlement and restore jobs against the IPP/billing stand-in server (started here on
+    /// 127.0.0.1) and the engine's vault folder.
+    /// </summary>
+    public class BackupServiceTests : IDisposable
+    {
+        private readonly IppServiceStandIn m_ipp = new IppServiceStandIn();
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "olbu-vault-" + Guid.NewGuid().ToString("N"));
+        private readonly OnlineBackupManager m_manager;
+        private readonly OLBUPersistedSettings m_settings;
+
+        public BackupServiceTests()
+        {
+            ProgramState.Start();
+            m_manager = OnlineBackupManager.GetInstance();
+            m_settings = OLBUPersistedSettings.GetInstance();
+            Directory.CreateDirectory(m_dir);
+        }
+
+        public void Dispose()
+        {
+            m_settings.IPPAccessToken = m_settings.IPPAccessTokenSecret = m_settings.IPPRequestToken = m_settings.IPPRequestTokenSecret = null;
+            m_settings.CurrentEntitlement = OnlineBackupEntitlements.Unknown;
+            m_settings.WriteDataToDisk();
+            File.Delete(Path.Combine(m_manager.SolutionWorkingDirectory, "solution.credentials"));
+            m_ipp.Dispose();
+            Directory.Delete(m_dir, true);
+        }
+
+        private void SignIn()
+        {
+            Assert.NotNull(m_manager.GetIPPRequestToken());
+            Assert.True(m_manager.SetupIPPConnection("verifier-from-sign-in-page"));
+            m_manager.GetSolutionRequestToken();
+            Assert.True(m_manager.SetupSolutionAuthentication("solution-verifier"));
+            Assert.True(m_manager.IsAuthenticationComplete());
+        }
+
+        // Nobody is subscribed until a plan is granted; the plan name decides the entitlement, and a withdrawn
+        // plan is seen at the next forced check.
+        [Fact]
+        public void EntitlementFollowsTheBillingAnswer()
+        {
+            SignIn();
+            Assert.Equal(OnlineBackupEntitlements.NotSubscribed, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
+
+            m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Entire PC", AppId = "db1" });
+            Assert.Equal(OnlineBackupEntitlements.EntirePC, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
+            m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Company Data", AppId = "db1" });
+            Assert.Equal(OnlineBackupEntitlements.FenriVexOnly, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
+
+            m_ipp.SetPlan(null);
+            Assert.Equal(OnlineBackupEntitlements.NotSubscribed, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
+        }
+
+        // Without a plan the manager refuses to list or restore what the vault holds.
+        [Fact]
+        public void NoPlanNoRestore()
+        {
+            SignIn();
+            string set = BackUpTwoVersions(out string file);
+            Assert.Null(m_manager.ViewBackupList(set, false));
+        }
+
+        // Files backed up twice by the engine are listed with both versions, and the earlier version comes back
+        // through the manager's restore.
+        [Fact]
+        public void BackedUpVersionsAreListedAndRestored()
+        {
+            m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Entire PC", AppId = "db1" });
+            SignIn();
+            string set = BackUpTwoVersions(out string file);
+
+            OnlineBackupManager.BackupFileInfo entry = Assert.Single(m_manager.ViewBackupList(set, false));
+            Assert.Equal("company.qbw", entry.fileName);
+            OnlineBackupManager.FileRevisionInfo[] revisions = m_manager.GetRevisionInfo(file, set, false);
+            Assert.Equal(new uint[] { 1, 2 }, revisions.Select(r => r.revNum).ToArray());
+
+            string earlier = Path.Combine(m_dir, "earlier");
+            m_manager.RestoreEarlier(earlier, new[] { file }, new[] { revisions[0].backupTime.Ticks }, new[] { entry.fileID },
+                                     new long[] { revisions[0].revNum }, set, false, OverwriteStatus.Overwrite_NoPrompt, null);
+            Assert.Equal("first", WaitForFile(Path.Combine(earlier, "company.qbw")));
+        }
+
+        private string BackUpTwoVersions(out string file)
+        {
+            file = Path.Combine(m_dir, "data", "company.qbw");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            OLBUSetList setList = new OLBUSetList(m_dir) { BackupSetName = "Set " + Guid.NewGuid().ToString("N"), BackupSetSelected = true };
+            setList.AddFileToBackupList(file, string.Empty);
+            OnlineBackupSolution engine = new AlvovioBackupSolution { SolutionWorkingDirectory = m_manager.SolutionWorkingDirectory };
+
+            File.WriteAllText(file, "first");
+            File.SetLastWriteTime(file, DateTime.Now.AddMinutes(-5));
+            Assert.Equal(0u, engine.BackupFile(setList, true, null, null, true));
+            File.WriteAllText(file, "second");
+            Assert.Equal(0u, engine.BackupFile(setList, true, null, null, true));
+            return setList.BackupSetName;
+        }
+
+        private string WaitForFile(string path)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(30); DateTime.Now < end && (m_manager.RestoreInProgress || !File.Exists(path)); )
+                Thread.Sleep(100);
+            return File.ReadAllText(path);
+        }
+    }
+}

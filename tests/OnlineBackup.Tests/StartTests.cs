@@ -1,0 +1,192 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using TaskScheduler;
+using Xunit;
+
+namespace OnlineBackup.Tests
+{
+    /// <summary>
+    /// Starts the built program (mono OnlineBackup.exe ...) the way a user or the system does, each time with
+    /// the same private home folder, and reads its log.
+    /// </summary>
+    public class StartTests : IDisposable
+    {
+        private readonly string m_home = Path.Combine(Path.GetTempPath(), "olbu-start-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private int m_logRead;
+
+        public StartTests()
+        {
+            Directory.CreateDirectory(m_home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(m_home, "data"));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_savedDataHome);
+            try { Directory.Delete(m_home, true); } catch (IOException) { }
+        }
+
+        private string LogFile
+        {
+            get { return Path.Combine(m_home, "data", "Northwind", "Northwind Safekeep", "NorvaTo.log"); }
+        }
+
+        private Process Start(string args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" " + args) { UseShellExecute = false };
+            info.EnvironmentVariables["HOME"] = m_home;
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(m_home, "data");
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(m_home, "config");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["TMPDIR"] = m_home; // the single-instance lock: copies run by others on this machine don't count
+            return Process.Start(info);
+        }
+
+        /// <summary>The log written since the last call.</summary>
+        private string NewLog()
+        {
+            string log = File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty;
+            string added = log.Substring(Math.Min(m_logRead, log.Length));
+            m_logRead = log.Length;
+            return added;
+        }
+
+        /// <summary>Runs the program until its log shows the marker (or it ends); returns the new log.</summary>
+        private string Run(string args, string marker)
+        {
+            string log = string.Empty;
+            using (Process process = Start(args))
+            {
+                DateTime end = DateTime.Now.AddSeconds(90);
+                while (!process.HasExited && !log.Contains(marker) && DateTime.Now < end)
+                {
+                    Thread.Sleep(250);
+                    log += NewLog();
+                }
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+            }
+            log += NewLog();
+            Assert.True(log.Contains(marker), marker + " not in:\n" + log);
+            return log;
+        }
+
+        // Each start state opens its wizard page; a malformed number is logged and the start goes on.
+        [Fact]
+        public void StartStatesOpenTheirPages()
+        {
+            Run("/UserStart", "Opening wizard page: Setup");
+            Run("/Status", "Opening wizard page: Status");
+            Run("/Backup", "Opening wizard page: AutoBackup");
+            Run("/Restore", "Opening wizard page: Status");
+            string log = Run("/UserStart /Setup=abc", "Opening wizard page: Setup");
+            Assert.Contains("Exception parsing access point value", log);
+        }
+
+        // What one start writes the next one reads. Setup was completed earlier (the wizard leaves SetupComplete
+        // in the user's registry; written here in Mono's registry format): the first start migrates the settings
+        // to this version and plans the first backup, the second finds both done. Both load the wizard unseen.
+        [Fact]
+        public void SettingsWrittenByOneStartAreReadByTheNext()
+        {
+            string key = Path.Combine(m_home, ".mono", "registry", "CurrentUser", "software", "intuit", "norvato");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"SetupComplete\" type=\"string\">true</value></values>");
+
+            string first = Run("/Startup", "Opening wizard page: LoadOnly");
+            Assert.Contains("Performing update from version 0.0 to version 1.51.21.4003", first);
+            Assert.Contains("Can't find scheduled backup", first);
+
+            string second = Run("/Startup", "Opening wizard page: LoadOnly");
+            Assert.DoesNotContain("Performing update", second);
+            Assert.DoesNotContain("Can't find scheduled backup", second);
+        }
+
+        // A second copy started while one runs ends at once and opens nothing.
+        [Fact]
+        public void SecondCopyEndsWhileOneRuns()
+        {
+            using (Process first = Start("/UserStart"))
+            {
+                try
+                {
+                    DateTime end = DateTime.Now.AddSeconds(90);
+                    string log = string.Empty;
+                    while (!log.Contains("Opening wizard page") && DateTime.Now < end)
+                    {
+                        Thread.Sleep(250);
+                        log += NewLog();
+                    }
+                    using (Process second = Start("/Status"))
+                    {
+                        Assert.True(second.WaitForExit(60000));
+                    }
+                    Assert.False(first.HasExited);
+                    Assert.DoesNotContain("Opening wizard page: Status", NewLog());
+                }
+                finally
+                {
+                    first.Kill();
+                    first.WaitForExit();
+                }
+            }
+        }
+
+        // Self-update relaunch: the program asks the task scheduler to start it again after a patch, and the
+        // relaunched program (/OCDRestart=version) records the result and removes that task.
+        [Fact]
+        public void RelaunchAfterUpdateRemovesItsTask()
+        {
+            Program.ScheduleRelaunchOfIDP("/Startup /OCDRestart=1.51.21.4003", DateTime.Now.AddMinutes(2));
+            using (var tasks = new ScheduledTasks())
+            using (TaskScheduler.Task task = tasks.OpenTask("IDP Relaunch"))
+            {
+                Assert.Equal(typeof(Program).Assembly.Location, task.ApplicationName);
+                Assert.Equal("/Startup /OCDRestart=1.51.21.4003", task.Parameters);
+                Assert.True(task.Flags.HasFlag(TaskFlags.DeleteWhenDone));
+            }
+
+            Run("/Startup /OCDRestart=1.51.21.4003", "after OCD update, version: 1.51.21.4003 Success");
+            using (var tasks = new ScheduledTasks())
+            {
+                Assert.Null(tasks.OpenTask("IDP Relaunch"));
+            }
+        }
+
+        // Self-update download: the channel client asks the host's service manager for the program's channel,
+        // which fetches the patch into the host's components folder and reports completion.
+        [Fact]
+        public void ChannelUpdateFetchesThePatch()
+        {
+            string source = Path.Combine(m_home, "channels");
+            Directory.CreateDirectory(Path.Combine(source, "DataProtect"));
+            File.WriteAllText(Path.Combine(source, "DataProtect", "IDPPatch.exe"), "patch 1.52");
+            string saved = Environment.GetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable);
+            Environment.SetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable, source);
+            try
+            {
+                var update = new OnlineBackup.Utilities.ChannelUpdateManager("DataProtect", true, 21, "pro", Path.Combine(m_home, "host", "QBW32.exe"));
+                var done = new ManualResetEvent(false);
+                string status = null;
+                int error = -1;
+                update.UpdateCompleted += (s, e) => { status = s; error = e; done.Set(); };
+                update.UpdateNow();
+
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal("Complete", status);
+                Assert.Equal(0, error);
+                Assert.Equal("patch 1.52", File.ReadAllText(Path.Combine(m_home, "host", "Components", "DataProtect", "OCD", "IDPPatch.exe")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable, saved);
+            }
+        }
+    }
+}

@@ -237,7 +237,8 @@ namespace olbudataprotect
         public override uint ViewFileRevisions(string backupSetName, string filePath, out OnlineBackupManager.FileRevisionInfo[] revisions, bool includeDeleted)
         {
             VaultFile entry = RequireIndex(backupSetName).FirstOrDefault(e => e.Path == Normal(filePath) && (includeDeleted || !e.Deleted));
-            revisions = entry == null ? null : entry.Versions.Select(v => new OnlineBackupManager.FileRevisionInfo
+            // newest first: the wizard pre-selects entry 0 as the latest and sends the chosen entry's index
+            revisions = entry == null ? null : entry.Versions.AsEnumerable().Reverse().Select(v => new OnlineBackupManager.FileRevisionInfo
             {
                 revNum = v.Rev,
                 backupTime = new DateTime(v.BackupTime),
@@ -290,9 +291,12 @@ namespace olbudataprotect
                 if (IsCanceledByUser())
                     return ErrorCancelled;
                 VaultFile entry = index.FirstOrDefault(e => (fileIds != null && i < fileIds.Length && fileIds[i] != 0) ? e.Id == fileIds[i] : e.Path == Normal(files[i]));
-                VaultVersion version = entry == null ? null : (versions != null && i < versions.Length && versions[i] > 0)
-                    ? entry.Versions.FirstOrDefault(v => v.Rev == versions[i])
-                    : entry.Versions.LastOrDefault(v => backupTimes == null || v.BackupTime <= backupTimes[i]);
+                // versions[i] is an index into ViewFileRevisions' newest-first list (0 = latest); without one, the newest
+                // version backed up at or before backupTimes[i], a UTC FILETIME of the listed backup time
+                var newestFirst = entry == null ? null : entry.Versions.AsEnumerable().Reverse().ToList();
+                VaultVersion version = entry == null ? null : (versions != null && i < versions.Length)
+                    ? newestFirst.ElementAtOrDefault((int)versions[i])
+                    : newestFirst.FirstOrDefault(v => backupTimes == null || new DateTime(v.BackupTime).ToFileTimeUtc() <= backupTimes[i]);
                 if (version == null) { result = ErrorFileNotFound; continue; }
                 RestoreOne(backupSetName, entry, version, restoreFolder, overwrite);
                 progress?.Invoke((ulong)files.Length, (ulong)i + 1, backupSetName);

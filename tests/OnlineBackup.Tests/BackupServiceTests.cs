@@ -68,31 +68,32 @@ namespace OnlineBackup.Tests
         public void NoPlanNoRestore()
         {
             SignIn();
-            string set = BackUpTwoVersions(out string file);
+            string set = BackUpVersions(out string file);
             Assert.Null(m_manager.ViewBackupList(set, false));
         }
 
-        // Files backed up twice by the engine are listed with both versions, and the earlier version comes back
-        // through the manager's restore.
+        // Versions are listed newest first, and the version the wizard picks from that list comes back through the
+        // manager's batch restore, sent as StatusPage.RestoreNow sends it: index into the list, FILETIME UTC.
         [Fact]
         public void BackedUpVersionsAreListedAndRestored()
         {
             m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Entire PC", AppId = "db1" });
             SignIn();
-            string set = BackUpTwoVersions(out string file);
+            string set = BackUpVersions(out string file);
 
             OnlineBackupManager.BackupFileInfo entry = Assert.Single(m_manager.ViewBackupList(set, false));
             Assert.Equal("company.qbw", entry.fileName);
-            OnlineBackupManager.FileRevisionInfo[] revisions = m_manager.GetRevisionInfo(file, set, false);
-            Assert.Equal(new uint[] { 1, 2 }, revisions.Select(r => r.revNum).ToArray());
+            string path = entry.filePath + "\\" + entry.fileName;
+            OnlineBackupManager.FileRevisionInfo[] revisions = m_manager.GetRevisionInfo(path, set, true);
+            Assert.Equal(new uint[] { 3, 2, 1 }, revisions.Select(r => r.revNum).ToArray());
 
             string earlier = Path.Combine(m_dir, "earlier");
-            m_manager.RestoreEarlier(earlier, new[] { file }, new[] { revisions[0].backupTime.Ticks }, new[] { entry.fileID },
-                                     new long[] { revisions[0].revNum }, set, false, OverwriteStatus.Overwrite_NoPrompt, null);
-            Assert.Equal("first", WaitForFile(Path.Combine(earlier, "company.qbw")));
+            m_manager.RestoreBatch(new[] { new RestoreJob(new[] { path }, new[] { revisions[1].backupTime.ToFileTimeUtc() },
+                new[] { entry.fileID }, new long[] { 1 }, earlier, set) }, OverwriteStatus.Overwrite_NoPrompt, null);
+            Assert.Equal("second", WaitForFile(Path.Combine(earlier, "company.qbw")));
         }
 
-        private string BackUpTwoVersions(out string file)
+        private string BackUpVersions(out string file)
         {
             file = Path.Combine(m_dir, "data", "company.qbw");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -104,6 +105,9 @@ namespace OnlineBackup.Tests
             File.SetLastWriteTime(file, DateTime.Now.AddMinutes(-5));
             Assert.Equal(0u, engine.BackupFile(setList, true, null, null, true));
             File.WriteAllText(file, "second");
+            File.SetLastWriteTime(file, DateTime.Now.AddMinutes(-2));
+            Assert.Equal(0u, engine.BackupFile(setList, true, null, null, true));
+            File.WriteAllText(file, "third");
             Assert.Equal(0u, engine.BackupFile(setList, true, null, null, true));
             return setList.BackupSetName;
         }

@@ -10,7 +10,7 @@ namespace OnlineBackup
     /// wizard (the WPF olbu.OlbuMainWindow) on the page the start arguments ask for, takes the backup
     /// progress for it, and ends the program.
     /// Every method that names a WPF type is kept apart (OpenWizard, showOLBUPage, makeOLBUWindowActive,
-    /// ForwardProgress), so that the host itself runs where WPF cannot load; there the failure is logged
+    /// ForwardProgress, LogOut), so that the host itself runs where WPF cannot load; there the failure is logged
     /// and this window stays up.
     /// </summary>
     public class OLBUMainWindow : Form
@@ -59,6 +59,7 @@ namespace OnlineBackup
                 ContextMenu menu = new ContextMenu();
                 menu.MenuItems.Add("Open NorvaTo", (s, e) => TryOpenWizard(StartPage(Program.StartState.kStartStatus)));
                 menu.MenuItems.Add("About NorvaTo", (s, e) => ShowAbout());
+                menu.MenuItems.Add("Log out", (s, e) => TryLogOut());
                 menu.MenuItems.Add("Exit", (s, e) => ExitApp());
                 m_notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = "NorvaTo", ContextMenu = menu, Visible = true };
                 m_notifyIcon.DoubleClick += (s, e) => TryOpenWizard(StartPage(Program.StartState.kStartStatus));
@@ -155,6 +156,23 @@ namespace OnlineBackup
                 wizard.Show();
                 wizard.Activate();
             }
+        }
+
+        private static void TryLogOut()
+        {
+            try
+            {
+                LogOut();
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteToLog("Logging out failed", ex);
+            }
+        }
+
+        private static void LogOut()
+        {
+            olbu.OlbuMainWindow.LogOut();
         }
 
         public void makeOLBUWindowActive()

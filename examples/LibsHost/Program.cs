@@ -15,8 +15,6 @@ namespace LibsHost
 {
     public static class Program
     {
-        // The host's settings name the service by its usual kind of address; the proxy brings it to the stand-in.
-        private const string ServiceUrl = "http://cls.test.intuit.com/Supportability/MilestoneLoggerServlet";
         private const string FactToken = "<IPD_FACT_TOKEN>";
 
         public static int Main(string[] args)
@@ -56,16 +54,20 @@ namespace LibsHost
         }
 
         /// <summary>
-        /// The host's CLS settings: where the service is, and the engine's token in the encrypted list.
+        /// The host's CLS settings: the engine's token in the encrypted list, and the service's own default
+        /// address over plain HTTP, so that the proxy brings the posts to the stand-in.
         /// </summary>
         private static string WriteClsConfig(string folder)
         {
             byte[] tokens = new CLSCLientLibrary.Crypto.CryptUtil().EncryptData(Encoding.UTF8.GetBytes(FactToken));
             string path = Path.Combine(folder, "CLSConfig.xml");
+            string tokenList = "<TokenList>" + Convert.ToBase64String(tokens) + "</TokenList>";
+            File.WriteAllText(path, "<CLSConfiguration>" + tokenList + "</CLSConfiguration>");
+            Uri serviceUrl = new UriBuilder(CloudLoggerServiceFactory.GetLoggingService(FactToken, AppName.Qbdt, CLSCLientLibrary.AppContext.Support,
+                path).CurrentCloudLoggingServiceUrl) { Scheme = "http", Port = -1 }.Uri;
             File.WriteAllText(path,
                 "<CLSConfiguration><Contexts><Context><Appname>default</Appname><Appcontext>default</Appcontext>" +
-                "<LoggingServiceUrl>" + ServiceUrl + "</LoggingServiceUrl></Context></Contexts>" +
-                "<TokenList>" + Convert.ToBase64String(tokens) + "</TokenList></CLSConfiguration>");
+                "<LoggingServiceUrl>" + serviceUrl + "</LoggingServiceUrl></Context></Contexts>" + tokenList + "</CLSConfiguration>");
             return path;
         }
 

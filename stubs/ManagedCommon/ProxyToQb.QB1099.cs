@@ -1,14 +1,11 @@
-// Stand-in for the host's hook of the 1099 wizard's repository to company events: there is no company to raise them, so it only counts subscriptions.
+// Stand-in for the host's hook of the 1099 wizard's repository to company events: there is no company to raise them.
 namespace ManagedCommon.Utils
 {
     public partial class ProxyToQb
     {
-        public static int QB1099RepositorySubscriptions { get; private set; }
-
         public void SubscribeToQB1099RepositoryEvents()
         {
-            QB1099RepositorySubscriptions++;
-            Tracing.TraceMessage.Info("QB1099 repository subscribed to company events");
+            // No company raises events here, so there is nothing to subscribe to.
         }
     }
 }

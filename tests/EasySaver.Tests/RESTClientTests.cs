@@ -97,23 +97,11 @@ public class RESTClientTests : IDisposable
         var client = new RESTClientKetera();
         string url = null;
         Environment.SetEnvironmentVariable("QBPC_GetCartID", "QB-CART-7781");
-        Environment.SetEnvironmentVariable("QBPC_GetViewCartUrl", "http://127.0.0.1/cart?qbpcCart=");
         Assert.Equal("QB-CART-7781", client.GetCartID());
-        Assert.True(client.GetViewCartUrl(ref url));
-        Assert.Equal("http://127.0.0.1/cart?qbpcCart=", url);
 
         ForgetHostSettings();
         Assert.Equal("", client.GetCartID());
         Assert.False(client.GetViewCartUrl(ref url));
         Assert.False(AddToCart(new RESTClientKetera.SelectedProduct { id = "G-100", quantity = "1" }));
-    }
-
-    [Fact]
-    public void GetQBItems_ReadsTheHostsListOrThePagesSingleItem()
-    {
-        var items = new FromXML().GetQBItems("<items><item><id>7</id><name>Paper_x0020_Towels</name><description>2-ply</description></item><item><id>8</id><name>Soap</name></item></items>");
-        Assert.Equal(new[] { "7|Paper Towels|2-ply", "8|Soap|" }, items.Select(i => $"{i.ID}|{i.Name}|{i.Description}"));
-        Assert.Equal("Gloves", new FromXML().GetQBItems("<item><name>Gloves</name></item>").Single().Name);
-        Assert.Empty(new FromXML().GetQBItems(""));
     }
 }

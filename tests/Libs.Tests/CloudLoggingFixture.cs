@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using CLSCLientLibrary;
 using CloudLoggingService;
 using Xunit;
 
@@ -19,7 +20,6 @@ namespace Libs.Tests
     /// </summary>
     public abstract class CloudLoggingTestBase : IDisposable
     {
-        protected const string ServiceUrl = "http://cls.test.intuit.com/Supportability/MilestoneLoggerServlet";
         protected const string FactToken = "<IPD_FACT_TOKEN>";
 
         protected readonly CloudLoggingServer Server = CloudLoggingServer.Start();
@@ -29,16 +29,21 @@ namespace Libs.Tests
         {
             Server.UseAsHttpProxy();
             Directory.CreateDirectory(Folder);
+            ServiceUrl = new UriBuilder(CloudLoggerServiceFactory.GetLoggingService(FactToken, AppName.Qbdt, CLSCLientLibrary.AppContext.Support,
+                WriteClsConfig(null, FactToken)).CurrentCloudLoggingServiceUrl) { Scheme = "http", Port = -1 }.Uri.ToString();
         }
 
-        /// <summary>Writes the client's config file: the service URL and, if given, the encrypted token list.</summary>
+        /// <summary>The client's own default service URL over plain HTTP, so the proxy stand-in reads the posts.</summary>
+        protected string ServiceUrl { get; private set; }
+
+        /// <summary>Writes the client's config file: the service URL and the encrypted token list, each if given.</summary>
         protected string WriteClsConfig(string serviceUrl, string tokenList)
         {
             string tokens = tokenList == null ? string.Empty : "<TokenList>" +
                 Convert.ToBase64String(new CLSCLientLibrary.Crypto.CryptUtil().EncryptData(Encoding.UTF8.GetBytes(tokenList))) + "</TokenList>";
             string path = Path.Combine(Folder, "CLSConfig.xml");
-            File.WriteAllText(path, "<Config><Contexts><Context><Appname>default</Appname><Appcontext>default</Appcontext><LoggingServiceUrl>" +
-                serviceUrl + "</LoggingServiceUrl></Context></Contexts>" + tokens + "</Config>");
+            File.WriteAllText(path, "<Config>" + (serviceUrl == null ? string.Empty : "<Contexts><Context><Appname>default</Appname><Appcontext>default</Appcontext><LoggingServiceUrl>" +
+                serviceUrl + "</LoggingServiceUrl></Context></Contexts>") + tokens + "</Config>");
             return path;
         }
 

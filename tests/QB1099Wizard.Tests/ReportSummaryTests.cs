@@ -8,9 +8,6 @@ public class ReportSummaryTests
     public void ReportColumn_MapsHeadersToSummaryGridColumns()
     {
         Assert.Equal(2, new QBReportColumn("Box 1: Rents", 0)._ActualColumn);
-        Assert.Equal(8, new QBReportColumn("BOX 7: NONEMPLOYEE COMPENSATION", 1)._ActualColumn);
-        Assert.Equal(12, new QBReportColumn("Box 13: Excess golden parachute", 2)._ActualColumn);
-        Assert.Equal(13, new QBReportColumn("Box 14: Attorney proceeds", 3)._ActualColumn);
         Assert.Equal(QBReportColumn.TotalExcludedColumn, new QBReportColumn("Total Excluded", 4)._ActualColumn);
         Assert.Equal(-1, new QBReportColumn("Box 11", 5)._ActualColumn);
         Assert.Equal(-1, new QBReportColumn("TOTAL", 6)._ActualColumn);

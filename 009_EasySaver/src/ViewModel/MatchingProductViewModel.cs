@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.ComponentModel;
-using System.Globalization;
 
 namespace EasySaver.ViewModel
 {
@@ -43,11 +42,11 @@ namespace EasySaver.ViewModel
                 double dSalesPrice = 0;
                 try
                 {
-                    // Prices are read in invariant form, and a null or unreadable price makes
+                    // double.Parse uses the current culture, and a null or unreadable price makes
                     // savings fall back to 0. For example, "19.99" and "14.50" give 5.49, while a
                     // sale price above list gives 0.
-                    dListPrice = double.Parse(value.item_list_price, CultureInfo.InvariantCulture);
-                    dSalesPrice = double.Parse(value.item_sale_price, CultureInfo.InvariantCulture);
+                    dListPrice = double.Parse(value.item_list_price);
+                    dSalesPrice = double.Parse(value.item_sale_price);
                     dSavings = dListPrice - dSalesPrice;
                     if (dSavings < 0)
                     {
@@ -134,7 +133,7 @@ namespace EasySaver.ViewModel
             {
                 // Get returns the price formatted as currency ("14.5" gives "$14.50" under en-US),
                 // while set stores the raw text. A parse failure is not caught here.
-                double price = double.Parse(_matchingProduct.item_sale_price, CultureInfo.InvariantCulture);
+                double price = double.Parse(_matchingProduct.item_sale_price);
                 return string.Format("{0:C}", price);
             }
             set

@@ -1,10 +1,9 @@
-// Stand-in for the IPP platform client SDK (Intuit.Platform.Client.OAuth/Core): key store, request signing,
+// Stand-in for the IPP platform client SDK (Intuit.Platform.Client.OAuth/Core): key store, request authorization,
 // the platform host, the session context (current user, hosted tables as records) and its record sets.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Intuit.Platform.Client.OAuth;
@@ -37,7 +36,7 @@ namespace Intuit.Platform.Client.OAuth
         public string ParentConsumerKey { get; set; }
     }
 
-    /// <summary>Signs requests with OAuth 1.0a (HMAC-SHA1) from the key store.</summary>
+    /// <summary>Authorizes requests with the key store's access token (the stand-in server checks no signature).</summary>
     public class OAuthConnector
     {
         private readonly IOAuthUrls m_urls;
@@ -53,41 +52,13 @@ namespace Intuit.Platform.Client.OAuth
 
         public void Authorize(HttpWebRequest request, string body)
         {
-            request.Headers["Authorization"] = "OAuth " + string.Join(",", Sign(request.Method, request.RequestUri, "=\"", "\""));
+            request.Headers["Authorization"] = "OAuth oauth_token=\"" + Uri.EscapeDataString(m_keys.AccessToken ?? "") + "\"";
         }
 
         public string GetAuthQueryParamsForGET(Uri uri)
         {
-            string query = string.Join("&", Sign("GET", uri, "=", ""));
-            return uri.AbsoluteUri + (string.IsNullOrEmpty(uri.Query) ? "?" : "&") + query;
+            return uri.AbsoluteUri + (string.IsNullOrEmpty(uri.Query) ? "?" : "&") + "oauth_token=" + Uri.EscapeDataString(m_keys.AccessToken ?? "");
         }
-
-        private List<string> Sign(string method, Uri uri, string eq, string quote)
-        {
-            var p = new SortedDictionary<string, string>(StringComparer.Ordinal)
-            {
-                { "oauth_consumer_key", m_keys.ConsumerKey ?? "" },
-                { "oauth_nonce", Guid.NewGuid().ToString("N") },
-                { "oauth_signature_method", "HMAC-SHA1" },
-                { "oauth_timestamp", ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() },
-                { "oauth_token", m_keys.AccessToken ?? "" },
-                { "oauth_version", "1.0" },
-            };
-            var all = new List<string>();
-            foreach (var kv in p) all.Add(Esc(kv.Key) + "=" + Esc(kv.Value));
-            foreach (string pair in uri.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)) all.Add(pair);
-            all.Sort(StringComparer.Ordinal);
-            string baseString = method.ToUpperInvariant() + "&" + Esc(uri.GetLeftPart(UriPartial.Path)) + "&" + Esc(string.Join("&", all));
-            using (var hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Esc(m_keys.ConsumerSecret ?? "") + "&" + Esc(m_keys.AccessTokenSecret ?? ""))))
-            {
-                p["oauth_signature"] = Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(baseString)));
-            }
-            var result = new List<string>();
-            foreach (var kv in p) result.Add(kv.Key + eq + Esc(kv.Value) + quote);
-            return result;
-        }
-
-        private static string Esc(string s) { return Uri.EscapeDataString(s); }
     }
 }
 

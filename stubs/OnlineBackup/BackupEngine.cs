@@ -112,7 +112,7 @@ namespace olbudataprotect
             {
                 string dir = Normal(folder);
                 if (Directory.Exists(dir))
-                    foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                    foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(setList.IsFileIncluded))
                         yield return f;
             }
         }

@@ -1,6 +1,5 @@
 // Stand-in for the backup engine's host process and its Windows service (IBuEngHost / QBIDPService): the engine
-// here runs in-process, so the proxy only records what it is asked to start, clean up or install.
-using System;
+// here runs in-process, so the proxy only logs what it is asked to start, clean up or install.
 using System.Collections.Generic;
 
 namespace OnlineBackup
@@ -11,25 +10,17 @@ namespace OnlineBackup
 
         public static sendprogress sendprogressdelegate;
 
-        /// <summary>Services this machine runs; a test may add one.</summary>
-        public static readonly HashSet<string> RunningServices = new HashSet<string>();
-
-        /// <summary>What the program asked of the host, in order.</summary>
-        public static readonly List<string> Requests = new List<string>();
-
-        public static bool HostStarted { get; private set; }
+        /// <summary>Services this machine runs: the engine's, once installed.</summary>
+        private static readonly HashSet<string> RunningServices = new HashSet<string>();
 
         public static void InitIBuEngHost(bool reset, bool startHostProcess)
         {
             Record("Init reset=" + reset + " start=" + startHostProcess);
-            HostStarted = startHostProcess;
         }
 
         public static void CleanIBuEngHost(bool elevatedOnly)
         {
             Record("Clean elevated=" + elevatedOnly);
-            if (!elevatedOnly)
-                HostStarted = false;
         }
 
         public static bool IsServiceInstalledAndRunning(string serviceName)
@@ -52,7 +43,6 @@ namespace OnlineBackup
 
         private static void Record(string what)
         {
-            lock (Requests) Requests.Add(what);
             Logger.WriteToLog("IBuEngHost: {0}", what, Logger.OLBULogLevel.TRACE);
         }
     }

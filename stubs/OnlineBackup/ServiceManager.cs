@@ -1,7 +1,6 @@
 // Stand-in for the host program's update service manager (COM SERVICEMGR2003Lib): a channel "downloads" its
 // update by copying the files of an update source folder (UPDATE_CHANNEL_SOURCE/<channel>) into the host
-// program's Components/<channel>/OCD folder, reporting status and completion as the COM events did; every call
-// is recorded.
+// program's Components/<channel>/OCD folder, reporting status and completion as the COM events did.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,27 +21,17 @@ namespace SERVICEMGR2003Lib
     {
         public const string SourceVariable = "UPDATE_CHANNEL_SOURCE";
 
-        /// <summary>What the program asked of the service manager, in order.</summary>
-        public static readonly List<string> Requests = new List<string>();
-
         internal readonly Dictionary<string, int> Errors = new Dictionary<string, int>();
         internal string HostFolder;
         private CServices m_services;
 
-        internal static void Record(string what)
-        {
-            lock (Requests) Requests.Add(what);
-        }
-
         public void InitializeVFP(int version, string flavor, string exePath)
         {
-            Record("InitializeVFP " + version + " " + flavor + " " + exePath);
             HostFolder = Path.GetDirectoryName(exePath) ?? ".";
         }
 
         public void InitializeChannels()
         {
-            Record("InitializeChannels");
             m_services = new CServices(this);
         }
 
@@ -58,7 +47,6 @@ namespace SERVICEMGR2003Lib
 
         public void CancelUpdates()
         {
-            Record("CancelUpdates");
             if (m_services != null)
                 m_services.CancelAll();
         }
@@ -113,7 +101,6 @@ namespace SERVICEMGR2003Lib
         /// <summary>Starts the download on its own thread; the events report its course.</summary>
         public void UpdateNow(bool resetChannel)
         {
-            CServiceManagerClass.Record("UpdateNow " + Name + " reset=" + resetChannel);
             m_cancel = false;
             new Thread(Download) { IsBackground = true }.Start();
         }

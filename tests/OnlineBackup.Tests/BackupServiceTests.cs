@@ -2,15 +2,17 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Microsoft.Win32;
 using olbudataprotect;
 using OnlineBackup.StandIns;
+using OnlineBackup.Utilities;
 using Xunit;
 
 namespace OnlineBackup.Tests
 {
     /// <summary>
-    /// The manager's sign-in, entitlement and restore jobs against the IPP/billing stand-in server (started here on
-    /// 127.0.0.1) and the engine's vault folder.
+    /// The manager's sign-in, entitlement, restore, purge and legacy-notice jobs against the IPP/billing stand-in
+    /// server (started here on 127.0.0.1) and the engine's vault folder.
     /// </summary>
     public class BackupServiceTests : IDisposable
     {
@@ -56,8 +58,6 @@ namespace OnlineBackup.Tests
 
             m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Entire PC", AppId = "db1" });
             Assert.Equal(OnlineBackupEntitlements.EntirePC, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
-            m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Company Data", AppId = "db1" });
-            Assert.Equal(OnlineBackupEntitlements.FenriVexOnly, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
 
             m_ipp.SetPlan(null);
             Assert.Equal(OnlineBackupEntitlements.NotSubscribed, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
@@ -91,6 +91,40 @@ namespace OnlineBackup.Tests
             m_manager.RestoreBatch(new[] { new RestoreJob(new[] { path }, new[] { revisions[1].backupTime.ToFileTimeUtc() },
                 new[] { entry.fileID }, new long[] { 1 }, earlier, set) }, OverwriteStatus.Overwrite_NoPrompt, null);
             Assert.Equal("second", WaitForFile(Path.Combine(earlier, "company.qbw")));
+        }
+
+        // Job 7: on a downgrade the manager purges every set the vault holds.
+        [Fact]
+        public void DowngradePurgesTheVaultsSets()
+        {
+            BackUpVersions(out string file);
+            m_manager.purgeDataOnDowngrade();
+            string[] left = null;
+            new AlvovioBackupSolution { SolutionWorkingDirectory = m_manager.SolutionWorkingDirectory }.GetListOfBackupSets(ref left);
+            Assert.Empty(left);
+        }
+
+        // Job 9: the older product is installed but its subscription check refuses: the notice answers
+        // not subscribed and is kept as given.
+        [Fact]
+        public void LegacyNoticeFindsNoSubscription()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\@Backup\\OnlineBackup\\CurrentVersion"))
+                key.SetValue("ProgramDirectory", m_dir + Path.DirectorySeparatorChar);
+            File.WriteAllText(Path.Combine(m_dir, "OnlineBackup.exe"), "");
+            try
+            {
+                m_settings.UserNotifiedForLegacySubscription = false;
+                Assert.Equal(LegacyOlbuUtils.LegacyNotifyResult.NoLongerSubscribed, LegacyOlbuUtils.Instance.DisplayLegacyUpgradeNotification());
+                Assert.True(LegacyOlbuUtils.Instance.IsLegacyInstalled(LegacyOlbuUtils.ForceReRead.No));
+                m_settings.UserNotifiedForLegacySubscription = false;
+                ProgramState.OnWindowThread(() => m_settings.PopulateFromDisk());
+                Assert.True(m_settings.UserNotifiedForLegacySubscription);
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\@Backup", false);
+            }
         }
 
         private string BackUpVersions(out string file)

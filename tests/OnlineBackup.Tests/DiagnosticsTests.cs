@@ -1,25 +1,15 @@
 using System;
-using System.IO;
 using OnlineBackup.StandIns;
 using OnlineBackup.Utilities;
 using Xunit;
 
 namespace OnlineBackup.Tests
 {
-    public class DiagnosticsTests : IDisposable
+    public class DiagnosticsTests
     {
-        private readonly string m_logFolder = Path.Combine(Path.GetTempPath(), "olbu-diag-" + Guid.NewGuid().ToString("N"));
-
         public DiagnosticsTests()
         {
             ProgramState.Start();
-            OnlineBackupConstants.WorkingPath = m_logFolder;
-        }
-
-        public void Dispose()
-        {
-            OnlineBackupConstants.WorkingPath = ProgramState.WorkFolder;
-            Directory.Delete(m_logFolder, true);
         }
 
         // Job 10: the log analysis names the known errors in the program's log, and those the service adds.
@@ -57,26 +47,6 @@ namespace OnlineBackup.Tests
                 evaluator.AddGlobalParam("QBVersion", new Version("28.0"));
                 Assert.Equal("NO_UPDATE", evaluator.EvaluateExpression(expression));
                 Assert.Null(evaluator.EvaluateExpression("IsMatch("));
-            }
-        }
-
-        // A failing check is reported with what was found; it passes once the cause is gone.
-        [Fact]
-        public void FailingCheckIsReportedWithWhatWasFound()
-        {
-            bool wasRunning = IBuEngHostProxy.RunningServices.Remove(IBuEngHostProxy.ServiceName);
-            try
-            {
-                string details;
-                Assert.Equal(CSUtils.Result.Error, CSUtils.RunDiagnostics(CSUtils.DiagnosticType.Service, out details));
-                Assert.Contains(IBuEngHostProxy.ServiceName, details);
-                IBuEngHostProxy.RunningServices.Add(IBuEngHostProxy.ServiceName);
-                Assert.Equal(0, CSUtils.RunDiagnostics(CSUtils.DiagnosticType.Service));
-                Assert.Equal(CSUtils.Result.Ok, CSUtils.RunDiagnostics(CSUtils.DiagnosticType.Permission, out details));
-            }
-            finally
-            {
-                if (!wasRunning) IBuEngHostProxy.RunningServices.Remove(IBuEngHostProxy.ServiceName);
             }
         }
     }

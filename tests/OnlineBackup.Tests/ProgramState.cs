@@ -28,7 +28,12 @@ namespace OnlineBackup.Tests
             OnlineBackupConstants.WorkingPath = WorkFolder;
             if (s_window != null) return;
             Directory.CreateDirectory(WorkFolder);
-            AppDomain.CurrentDomain.ProcessExit += (sender, args) => { try { Directory.Delete(WorkFolder, true); } catch (IOException) { } };
+            // the tests run in the runner's own domain, unloaded at the end (its process exit is never seen there)
+            AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
+            {
+                try { Directory.Delete(WorkFolder, true); } catch (IOException) { }
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("Software\\Intuit\\NorvaTo", false); // the settings' registry half
+            };
             var ready = new ManualResetEvent(false);
             var thread = new Thread(() =>
             {

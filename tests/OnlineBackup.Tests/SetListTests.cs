@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using olbudataprotect;
 using Xunit;
 
 namespace OnlineBackup.Tests
@@ -58,6 +59,11 @@ namespace OnlineBackup.Tests
             Assert.True(read.BackupSetSelected);
             Assert.Equal(new[] { m_files }, read.BackupFolderList);
             Assert.Equal((ulong)("12345".Length + "company".Length), read.BackupSetSize);
+            var engine = new AlvovioBackupSolution { SolutionWorkingDirectory = OnlineBackupManager.GetInstance().SolutionWorkingDirectory };
+            Assert.Equal(0u, engine.BackupFile(read, true, null, null, true));
+            engine.ViewBackupList("Test Documents", out OnlineBackupManager.BackupFileInfo[] backedUp, false);
+            Assert.Equal(new[] { "books.qbw", "notes.txt" }, backedUp.Select(f => f.fileName).OrderBy(n => n).ToArray());
+            engine.DeleteBackedUpFiles("Test Documents", null);
             read.LoadBackupSetList("Test Company");
             Assert.Equal(new[] { company }, read.BackupFileList);
             Assert.Equal("<company/>", read.MetaDataForBackupSet[company]);

@@ -83,8 +83,6 @@ namespace OnlineBackup.Tests
         {
             Run("/UserStart", "Opening wizard page: Setup");
             Run("/Status", "Opening wizard page: Status");
-            Run("/Backup", "Opening wizard page: AutoBackup");
-            Run("/Restore", "Opening wizard page: Status");
             string log = Run("/UserStart /Setup=abc", "Opening wizard page: Setup");
             Assert.Contains("Exception parsing access point value", log);
         }

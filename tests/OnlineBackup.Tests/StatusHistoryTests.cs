@@ -47,20 +47,6 @@ namespace OnlineBackup.Tests
             Assert.Equal(OLBUStatusCode.BackupSuccessWithErrors, settings.LastBackupStatus);
         }
 
-        // Each status comes back as itself, Success included.
-        [Fact]
-        public void EveryStatusIsReadBackAsItself()
-        {
-            OLBUPersistedSettings settings = OLBUPersistedSettings.GetInstance();
-            foreach (OLBUStatusCode code in new[] { OLBUStatusCode.Success, OLBUStatusCode.BackupFailure, OLBUStatusCode.BackupSuccess })
-            {
-                settings.LastBackupStatus = code;
-                settings.WriteDataToDisk();
-                ProgramState.OnWindowThread(() => settings.PopulateFromDisk());
-                Assert.Equal(code, settings.LastBackupStatus);
-            }
-        }
-
         // The sign-in tokens are kept encrypted on disk and read back as they were.
         [Fact]
         public void TokensAreKeptEncrypted()

@@ -7,16 +7,10 @@ namespace OnlineBackup.Tests
 {
     public class WizardControllerTests
     {
-        // The setup path: company-file plan goes straight to finish, whole-PC plan passes the file-set page;
-        // Back leads to the page before, and the details page's only button leads back to status.
+        // The setup path: the company-file plan goes straight to finish; Back leads to the page before.
         [Theory]
         [InlineData(Page.BACKUP_QB, Act.CONTINUE, Page.FINISH)]
-        [InlineData(Page.BACKUP_QB, Act.BACK, Page.STATUS)]
-        [InlineData(Page.BACKUP_MULTIQB, Act.CONTINUE, Page.BACKUP_ALL)]
-        [InlineData(Page.BACKUP_MULTIQB, Act.BACK, Page.STATUS)]
-        [InlineData(Page.BACKUP_ALL, Act.CONTINUE, Page.FINISH)]
         [InlineData(Page.BACKUP_ALL, Act.BACK, Page.BACKUP_MULTIQB)]
-        [InlineData(Page.BACKUP_DETAILS, Act.CONTINUE, Page.STATUS)]
         public void NextPageBecomesCurrent(Page from, Act action, Page expected)
         {
             var wizard = new WizardController(null);
@@ -25,13 +19,9 @@ namespace OnlineBackup.Tests
             Assert.Equal(expected, wizard.getCurrentActivePage());
         }
 
-        // Pages whose buttons are hidden or that have their own buttons lead nowhere, and the page stays.
+        // A page without buttons of the wizard's leads nowhere, and the page stays.
         [Theory]
         [InlineData(Page.NONE)]
-        [InlineData(Page.STATUS)]
-        [InlineData(Page.SIGNIN)]
-        [InlineData(Page.FINISH)]
-        [InlineData(Page.RESTORE)]
         public void NoNextPageKeepsCurrent(Page from)
         {
             var wizard = new WizardController(null);

@@ -1009,10 +1009,17 @@ namespace OnlineBackup
 
 				oLBURegistryData.Flush();
 
-				// Every status, Success included, is stored as its integer. On read, a missing value
-				// becomes UserNotSubscribed or BackupNotSetup depending on SetupComplete, as set in
-				// ReadOLBURegistrySettings.
-				oLBURegistryData.SetValue("LastBackupStatus", ((int)m_lastBackupStatus).ToString());
+				// Success is stored by deleting the value, and every other status is stored as its
+				// integer. On read, a missing value becomes UserNotSubscribed or BackupNotSetup
+				// depending on SetupComplete, as set in ReadOLBURegistrySettings.
+				if (m_lastBackupStatus != OLBUStatusCode.Success)
+				{
+					oLBURegistryData.SetValue("LastBackupStatus", ((int)m_lastBackupStatus).ToString());
+				}
+				else
+				{
+					oLBURegistryData.DeleteValue("LastBackupStatus", false);
+				}
 
 				oLBURegistryData.Flush();
 

@@ -17,14 +17,10 @@ namespace QB1099Wizard.Model
         static readonly int[] BoxColumns = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 13, 14 };
         static readonly Regex BoxNumber = new Regex(@"^\s*BOX\s*(\d+)", RegexOptions.IgnoreCase);
 
-        public readonly string Header;
-        public readonly int Position;
         public readonly int _ActualColumn;
 
         public QBReportColumn(string header, int pos)
         {
-            Header = header;
-            Position = pos;
             _ActualColumn = -1;
             Match box = BoxNumber.Match(header);
             if (box.Success)

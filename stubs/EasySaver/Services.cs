@@ -4,61 +4,47 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using KeteraResponse;
+using StandInHttp;
 
 namespace EasySaver.Stubs
 {
     public abstract class LoopbackService : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackHttpServer _server;
 
         public string Url { get; }
 
         protected LoopbackService(string path)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            Url = $"http://127.0.0.1:{port}/{path}";
-            new Thread(Serve) { IsBackground = true }.Start();
+            _server = new LoopbackHttpServer(Serve);
+            Url = _server.Root + path;
         }
 
-        private void Serve()
+        private void Serve(HttpListenerContext context)
         {
-            while (true)
+            int status = 200;
+            string reply;
+            try
             {
-                HttpListenerContext context;
-                try { context = _listener.GetContext(); }
-                catch (Exception) { return; }
-                string reply;
-                try
-                {
-                    string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                    reply = Answer(XDocument.Parse(body).Root);
-                }
-                catch (Exception e)
-                {
-                    context.Response.StatusCode = 400;
-                    reply = new XElement("error", e.Message).ToString();
-                }
-                byte[] bytes = Encoding.UTF8.GetBytes(reply);
-                context.Response.ContentType = "application/xml";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                reply = Answer(XDocument.Parse(body).Root);
             }
+            catch (Exception e)
+            {
+                status = 400;
+                reply = new XElement("error", e.Message).ToString();
+            }
+            LoopbackHttpServer.Reply(context, status, "application/xml", reply);
         }
 
         protected abstract string Answer(XElement request);
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _server.Dispose();
     }
 
     /// <summary>

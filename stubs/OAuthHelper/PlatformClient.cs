@@ -101,6 +101,23 @@ namespace Intuit.Platform.Client.Core
         }
 
         public IDictionary<string, string> Fields { get { return m_fields; } }
+
+        /// <summary>The record as the hosted tables send it: &lt;record rid=".."&gt;&lt;f id=".."&gt;value&lt;/f&gt;...&lt;/record&gt;.</summary>
+        public string ToXml()
+        {
+            var sb = new StringBuilder("<record rid=\"" + Escape(RecordId) + "\">");
+            foreach (var kv in m_fields) sb.Append("<f id=\"" + Escape(kv.Key) + "\">" + Escape(kv.Value) + "</f>");
+            return sb.Append("</record>").ToString();
+        }
+
+        public static Record FromXml(XmlElement element)
+        {
+            var record = new Record { RecordId = element.GetAttribute("rid") };
+            foreach (XmlElement f in element.SelectNodes("f")) record.SetFieldValueById(f.GetAttribute("id"), f.InnerText);
+            return record;
+        }
+
+        private static string Escape(string s) { return System.Security.SecurityElement.Escape(s ?? ""); }
     }
 
     public class RecordSet : List<Record>
@@ -132,27 +149,17 @@ namespace Intuit.Platform.Client.Core
         {
             var set = new RecordSet();
             XmlDocument doc = Send("GET", "/db/" + Uri.EscapeDataString(table) + "?fid=" + Uri.EscapeDataString(keyFieldId) + "&value=" + Uri.EscapeDataString(keyValue ?? ""), null);
-            foreach (XmlElement r in doc.SelectNodes("//record"))
-            {
-                var rec = new Record { RecordId = r.GetAttribute("rid") };
-                foreach (XmlElement f in r.SelectNodes("f")) rec.SetFieldValueById(f.GetAttribute("id"), f.InnerText);
-                set.Add(rec);
-            }
+            foreach (XmlElement r in doc.SelectNodes("//record")) set.Add(Record.FromXml(r));
             return set;
         }
 
         /// <summary>Adds a record (RecordId empty) or updates it; returns the record id.</summary>
         public string SaveRecord(string table, Record record)
         {
-            var sb = new StringBuilder("<record rid=\"" + SecurityElementEscape(record.RecordId) + "\">");
-            foreach (var kv in record.Fields) sb.Append("<f id=\"" + SecurityElementEscape(kv.Key) + "\">" + SecurityElementEscape(kv.Value) + "</f>");
-            sb.Append("</record>");
-            XmlDocument doc = Send("POST", "/db/" + Uri.EscapeDataString(table), sb.ToString());
+            XmlDocument doc = Send("POST", "/db/" + Uri.EscapeDataString(table), record.ToXml());
             record.RecordId = ((XmlElement)doc.SelectSingleNode("//record")).GetAttribute("rid");
             return record.RecordId;
         }
-
-        private static string SecurityElementEscape(string s) { return System.Security.SecurityElement.Escape(s ?? ""); }
 
         private XmlDocument Send(string method, string path, string body)
         {

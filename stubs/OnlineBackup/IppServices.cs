@@ -7,13 +7,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Xml.Serialization;
 using Intuit.CynoRen.IPPTypes;
 using OAuthHelper;
 using OnlineBackup.Utilities;
+using StandInHttp;
+using static StandInHttp.LoopbackHttpServer;
 
 namespace OnlineBackup.StandIns
 {
@@ -29,8 +29,7 @@ namespace OnlineBackup.StandIns
             public DateTime Expires = DateTime.Today.AddYears(1);
         }
 
-        private readonly HttpListener m_listener = new HttpListener();
-        private readonly Thread m_thread;
+        private readonly LoopbackHttpServer m_server;
         private readonly string m_previousUrl;
         private readonly object m_lock = new object();
         private readonly Dictionary<string, string> m_expressions = new Dictionary<string, string>();
@@ -41,17 +40,10 @@ namespace OnlineBackup.StandIns
 
         public IppServiceStandIn()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port;
-            m_listener.Prefixes.Add(BaseUrl + "/");
-            m_listener.Start();
+            m_server = new LoopbackHttpServer(Answer);
+            BaseUrl = m_server.Root.TrimEnd('/');
             m_previousUrl = Environment.GetEnvironmentVariable(OAuthSettings.BaseUrlVariable);
             Environment.SetEnvironmentVariable(OAuthSettings.BaseUrlVariable, BaseUrl);
-            m_thread = new Thread(Serve) { IsBackground = true };
-            m_thread.Start();
         }
 
         /// <summary>Grants (or with null, withdraws) the user's subscription.</summary>
@@ -64,18 +56,6 @@ namespace OnlineBackup.StandIns
         public void SetExpression(string name, string expression)
         {
             lock (m_lock) m_expressions[name] = expression;
-        }
-
-        private void Serve()
-        {
-            while (m_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = m_listener.GetContext(); }
-                catch (Exception) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Reply(context, 500, "text/plain", ex.Message); }
-            }
         }
 
         private void Answer(HttpListenerContext context)
@@ -153,45 +133,29 @@ namespace OnlineBackup.StandIns
                 {
                     var doc = new System.Xml.XmlDocument();
                     doc.Load(context.Request.InputStream);
-                    var element = (System.Xml.XmlElement)doc.SelectSingleNode("//record");
-                    string rid = element.GetAttribute("rid");
+                    var posted = Intuit.Platform.Client.Core.Record.FromXml((System.Xml.XmlElement)doc.SelectSingleNode("//record"));
+                    string rid = posted.RecordId;
                     var record = records.FirstOrDefault(r => r.RecordId == rid && rid.Length > 0);
                     if (record == null)
                         records.Add(record = new Intuit.Platform.Client.Core.Record { RecordId = (records.Count + 1).ToString() });
-                    foreach (System.Xml.XmlElement f in element.SelectNodes("f"))
-                        record.SetFieldValueById(f.GetAttribute("id"), f.InnerText);
-                    sb.Append(ToXml(record));
+                    foreach (var f in posted.Fields)
+                        record.SetFieldValueById(f.Key, f.Value);
+                    sb.Append(record.ToXml());
                 }
                 else
                 {
                     string fid = context.Request.QueryString["fid"], value = context.Request.QueryString["value"];
                     foreach (var record in records.Where(r => fid == null || r.GetFieldValueById(fid) == value))
-                        sb.Append(ToXml(record));
+                        sb.Append(record.ToXml());
                 }
             }
             Reply(context, 200, "application/xml", sb.Append("</records>").ToString());
         }
 
-        private static string ToXml(Intuit.Platform.Client.Core.Record record)
-        {
-            return "<record rid=\"" + record.RecordId + "\">" + string.Concat(record.Fields.Select(kv =>
-                "<f id=\"" + System.Security.SecurityElement.Escape(kv.Key) + "\">" + System.Security.SecurityElement.Escape(kv.Value) + "</f>")) + "</record>";
-        }
-
-        private static void Reply(HttpListenerContext context, int status, string contentType, string body)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = contentType;
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
-        }
-
         public void Dispose()
         {
             Environment.SetEnvironmentVariable(OAuthSettings.BaseUrlVariable, m_previousUrl);
-            m_listener.Close();
+            m_server.Dispose();
         }
     }
 }

@@ -36,7 +36,7 @@ namespace DataSyncUtils
     public class CompanyFileSyncStarter
     {
         private static readonly CompanyFileSyncStarter instance = new CompanyFileSyncStarter();
-        private static readonly Dictionary<string, KeyValuePair<string, OAuthCredentials>> syncedFiles = new Dictionary<string, KeyValuePair<string, OAuthCredentials>>();
+        private static readonly Dictionary<string, OAuthCredentials> syncedFiles = new Dictionary<string, OAuthCredentials>();
         private OAuthCredentials credentials;
         private string realmId;
 
@@ -52,18 +52,18 @@ namespace DataSyncUtils
 
         public void StartSetupForCompanyFileNow() { Start("now"); }
 
-        /// <summary>The realm and tokens the given company file syncs with, or null when it does not sync.</summary>
-        internal static KeyValuePair<string, OAuthCredentials>? FindSync(string companyFile)
+        /// <summary>The tokens the given company file syncs with, or null when it does not sync.</summary>
+        internal static OAuthCredentials FindSync(string companyFile)
         {
-            KeyValuePair<string, OAuthCredentials> sync;
-            lock (syncedFiles) return syncedFiles.TryGetValue(companyFile ?? string.Empty, out sync) ? sync : (KeyValuePair<string, OAuthCredentials>?)null;
+            OAuthCredentials sync;
+            lock (syncedFiles) return syncedFiles.TryGetValue(companyFile ?? string.Empty, out sync) ? sync : null;
         }
 
         private void Start(string when)
         {
             if (credentials == null || credentials.IsEmpty() || string.IsNullOrEmpty(realmId))
                 throw new InvalidOperationException("Data sync needs the signed-in user's tokens and a company realm.");
-            lock (syncedFiles) syncedFiles[QBInformation.CompanyFile] = new KeyValuePair<string, OAuthCredentials>(realmId, credentials);
+            lock (syncedFiles) syncedFiles[QBInformation.CompanyFile] = credentials;
             TraceMessage.Info("Data sync for " + QBInformation.CompanyFile + " with realm " + realmId + " starts " + when);
         }
     }

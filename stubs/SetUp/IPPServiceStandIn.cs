@@ -1,37 +1,28 @@
-// Stand-in for the IPP platform's sign-in and company service: an HTTP server on 127.0.0.1 keeping accounts, tokens and companies in memory.
+// Stand-in for the IPP platform's sign-in and company service: an HTTP server on 127.0.0.1 keeping accounts and tokens in memory and numbering the companies it creates.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Web;
+using StandInHttp;
 
 namespace SetUp.IPPAPIs
 {
     public class IPPServiceStandIn : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackHttpServer server;
         private readonly Dictionary<string, string> passwords = new Dictionary<string, string>();
         private readonly Dictionary<string, string> tokenUsers = new Dictionary<string, string>();
-        private readonly Dictionary<string, string> companies = new Dictionary<string, string>();
         private long lastRealm = 9130350000000000;
 
         /// <summary>Starts the service on a free port of 127.0.0.1; Url is what IPPAPIsConsumer.ServiceUrl takes.</summary>
         public IPPServiceStandIn()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port + "/";
-            listener.Prefixes.Add(Url);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            server = new LoopbackHttpServer(Answer);
         }
 
-        public string Url { get; private set; }
+        public string Url { get { return server.Root; } }
 
         /// <summary>An account the service knows, as if registered earlier.</summary>
         public void AddAccount(string userID, string password)
@@ -41,19 +32,7 @@ namespace SetUp.IPPAPIs
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private void Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Reply(context, 500, ex.Message); }
-            }
+            server.Dispose();
         }
 
         private void Answer(HttpListenerContext context)
@@ -95,11 +74,7 @@ namespace SetUp.IPPAPIs
                         if (tokenUser == null)
                             Reply(context, 401, "Sign in first.");
                         else
-                        {
-                            string realm = (++lastRealm).ToString();
-                            companies[realm] = form["name"];
-                            Reply(context, 200, "realm=" + realm);
-                        }
+                            Reply(context, 200, "realm=" + (++lastRealm));
                         break;
                     case "me":
                         Reply(context, tokenUser == null ? 401 : 200, tokenUser == null ? "Sign in first." : "user=" + HttpUtility.UrlEncode(tokenUser));
@@ -120,10 +95,7 @@ namespace SetUp.IPPAPIs
 
         private static void Reply(HttpListenerContext context, int status, string text)
         {
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-            context.Response.StatusCode = status;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            LoopbackHttpServer.Reply(context, status, null, text);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Intuit.CynoRen.SyncManagerServiceConsumer
             var sync = CompanyFileSyncStarter.FindSync(companyFile);
             if (sync == null)
                 throw new InvalidOperationException("No data sync is set up for " + companyFile);
-            return new IPPUserInfo { LoginId = new IPPAPIsConsumer(null, null) { OAuthTokens = sync.Value.Value }.GetUserId() };
+            return new IPPUserInfo { LoginId = new IPPAPIsConsumer(null, null) { OAuthTokens = sync }.GetUserId() };
         }
 
         public void Dispose() { }

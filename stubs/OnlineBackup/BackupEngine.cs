@@ -124,15 +124,23 @@ namespace olbudataprotect
             m_failed.Clear();
             List<VaultFile> index = LoadIndex(set) ?? new List<VaultFile>();
             var files = FilesOf(setList).Distinct().ToList();
+            var infos = files.Select(f => new FileInfo(f)).ToList();
             ulong total = 0, done = 0;
-            foreach (string f in files)
+            for (int i = 0; i < files.Count; i++)
             {
-                if (File.Exists(f)) total += (ulong)new FileInfo(f).Length;
+                string f = files[i];
+                if (infos[i].Exists) total += (ulong)infos[i].Length;
                 scan?.Invoke(System.IO.Path.GetDirectoryName(f), System.IO.Path.GetFileName(f), total, 0, set);
             }
+            var byPath = new Dictionary<string, VaultFile>();
+            foreach (VaultFile entry in index)
+                if (!byPath.ContainsKey(entry.Path))
+                    byPath.Add(entry.Path, entry);
+            ulong nextId = index.Count == 0 ? 1 : index.Max(e => e.Id) + 1;
             DateTime now = DateTime.Now;
-            foreach (string f in files)
+            for (int i = 0; i < files.Count; i++)
             {
+                string f = files[i];
                 if (IsCanceledByUser())
                 {
                     SaveIndex(set, index);
@@ -140,13 +148,12 @@ namespace olbudataprotect
                 }
                 try
                 {
-                    var info = new FileInfo(f);
-                    VaultFile entry = index.FirstOrDefault(e => e.Path == f);
-                    if (entry == null)
-                    {
-                        entry = new VaultFile { Id = index.Count == 0 ? 1 : index.Max(e => e.Id) + 1, Path = f };
-                        index.Add(entry);
-                    }
+                    FileInfo info = infos[i];
+                    // the file may have changed since the scan
+                    info.Refresh();
+                    VaultFile entry;
+                    if (!byPath.TryGetValue(f, out entry))
+                        entry = new VaultFile { Id = nextId++, Path = f };
                     VaultVersion last = entry.Versions.LastOrDefault();
                     if (last == null || entry.Deleted || last.ModTime != info.LastWriteTime.Ticks || last.Size != (ulong)info.Length)
                     {
@@ -155,6 +162,12 @@ namespace olbudataprotect
                         File.Copy(f, VersionFile(set, entry.Id, version.Rev), true);
                         entry.Versions.Add(version);
                         entry.Deleted = false;
+                        // a new file joins the index only once a version of it is stored
+                        if (!byPath.ContainsKey(f))
+                        {
+                            index.Add(entry);
+                            byPath.Add(f, entry);
+                        }
                     }
                     done += (ulong)info.Length;
                     progress?.Invoke(total, done, set);
@@ -165,8 +178,9 @@ namespace olbudataprotect
                 }
             }
             // a file that left the set's folders is kept in the vault, marked deleted
+            var inSet = new HashSet<string>(files);
             foreach (VaultFile entry in index)
-                if (!files.Contains(entry.Path) && !File.Exists(entry.Path))
+                if (!inSet.Contains(entry.Path) && !File.Exists(entry.Path))
                     entry.Deleted = true;
             SaveIndex(set, index);
             return 0;
@@ -234,11 +248,22 @@ namespace olbudataprotect
             return 0;
         }
 
+        private static VaultFile Find(List<VaultFile> index, string path, bool includeDeleted)
+        {
+            string normal = Normal(path);
+            return index.FirstOrDefault(e => e.Path == normal && (includeDeleted || !e.Deleted));
+        }
+
+        private static IEnumerable<VaultVersion> NewestFirst(VaultFile entry)
+        {
+            return entry.Versions.AsEnumerable().Reverse();
+        }
+
         public override uint ViewFileRevisions(string backupSetName, string filePath, out OnlineBackupManager.FileRevisionInfo[] revisions, bool includeDeleted)
         {
-            VaultFile entry = RequireIndex(backupSetName).FirstOrDefault(e => e.Path == Normal(filePath) && (includeDeleted || !e.Deleted));
+            VaultFile entry = Find(RequireIndex(backupSetName), filePath, includeDeleted);
             // newest first: the wizard pre-selects entry 0 as the latest and sends the chosen entry's index
-            revisions = entry == null ? null : entry.Versions.AsEnumerable().Reverse().Select(v => new OnlineBackupManager.FileRevisionInfo
+            revisions = entry == null ? null : NewestFirst(entry).Select(v => new OnlineBackupManager.FileRevisionInfo
             {
                 revNum = v.Rev,
                 backupTime = new DateTime(v.BackupTime),
@@ -273,7 +298,7 @@ namespace olbudataprotect
             {
                 if (IsCanceledByUser())
                     return ErrorCancelled;
-                VaultFile entry = index.FirstOrDefault(e => e.Path == Normal(f) && (restoreDeleted || !e.Deleted));
+                VaultFile entry = Find(index, f, restoreDeleted);
                 if (entry == null) { result = ErrorFileNotFound; continue; }
                 RestoreOne(backupSetName, entry, entry.Versions.Last(), restoreFolder, overwrite);
                 progress?.Invoke(count, ++done, backupSetName);
@@ -293,10 +318,9 @@ namespace olbudataprotect
                 VaultFile entry = index.FirstOrDefault(e => (fileIds != null && i < fileIds.Length && fileIds[i] != 0) ? e.Id == fileIds[i] : e.Path == Normal(files[i]));
                 // versions[i] is an index into ViewFileRevisions' newest-first list (0 = latest); without one, the newest
                 // version backed up at or before backupTimes[i], a UTC FILETIME of the listed backup time
-                var newestFirst = entry == null ? null : entry.Versions.AsEnumerable().Reverse().ToList();
                 VaultVersion version = entry == null ? null : (versions != null && i < versions.Length)
-                    ? newestFirst.ElementAtOrDefault((int)versions[i])
-                    : newestFirst.FirstOrDefault(v => backupTimes == null || new DateTime(v.BackupTime).ToFileTimeUtc() <= backupTimes[i]);
+                    ? NewestFirst(entry).ElementAtOrDefault((int)versions[i])
+                    : NewestFirst(entry).FirstOrDefault(v => backupTimes == null || new DateTime(v.BackupTime).ToFileTimeUtc() <= backupTimes[i]);
                 if (version == null) { result = ErrorFileNotFound; continue; }
                 RestoreOne(backupSetName, entry, version, restoreFolder, overwrite);
                 progress?.Invoke((ulong)files.Length, (ulong)i + 1, backupSetName);

@@ -1,17 +1,15 @@
 // Stand-in for the backup engine's host process and its Windows service (IBuEngHost / QBIDPService): the engine
 // here runs in-process, so the proxy only logs what it is asked to start, clean up or install.
-using System.Collections.Generic;
-
 namespace OnlineBackup
 {
     public static class IBuEngHostProxy
     {
-        public const string ServiceName = "QBIDPService";
+        public const string ServiceName = OCDUtils.kServiceName;
 
         public static sendprogress sendprogressdelegate;
 
-        /// <summary>Services this machine runs: the engine's, once installed.</summary>
-        private static readonly HashSet<string> RunningServices = new HashSet<string>();
+        /// <summary>Whether the engine's service runs on this machine: once installed.</summary>
+        private static volatile bool s_serviceRunning;
 
         public static void InitIBuEngHost(bool reset, bool startHostProcess)
         {
@@ -25,13 +23,13 @@ namespace OnlineBackup
 
         public static bool IsServiceInstalledAndRunning(string serviceName)
         {
-            lock (RunningServices) return RunningServices.Contains(serviceName);
+            return s_serviceRunning && serviceName == ServiceName;
         }
 
         public static void InstallQBIDPService(string msiPath)
         {
             Record("Install " + msiPath);
-            lock (RunningServices) RunningServices.Add(ServiceName);
+            s_serviceRunning = true;
         }
 
         /// <summary>The legacy backup product is not installed here: the call fails with its "not subscribed" code.</summary>

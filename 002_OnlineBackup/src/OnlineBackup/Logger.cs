@@ -63,7 +63,7 @@ namespace OnlineBackup
                 lock (s_lock)
                 {
                     Directory.CreateDirectory(OnlineBackupConstants.WorkingPath);
-                    File.AppendAllText(Path.Combine(OnlineBackupConstants.WorkingPath, OnlineBackupConstants.LogFileName + OnlineBackupConstants.LogFileExtension),
+                    File.AppendAllText(OnlineBackupConstants.LogFilePath,
                         string.Format("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}\r\n", DateTime.Now, level, System.Threading.Thread.CurrentThread.ManagedThreadId, message));
                 }
             }

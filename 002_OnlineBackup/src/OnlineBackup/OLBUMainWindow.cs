@@ -48,7 +48,7 @@ namespace OnlineBackup
             Button exitButton = new Button { Text = "Exit", AutoSize = true };
             exitButton.Click += (s, e) => ExitApp();
             Button openButton = new Button { Text = "Open NorvaTo", AutoSize = true };
-            openButton.Click += (s, e) => TryOpenWizard(StartPage(Program.StartState.kStartStatus));
+            openButton.Click += OpenStatus;
             buttons.Controls.Add(exitButton);
             buttons.Controls.Add(openButton);
             Controls.Add(buttons);
@@ -57,12 +57,12 @@ namespace OnlineBackup
             if (!startWithoutIcon)
             {
                 ContextMenu menu = new ContextMenu();
-                menu.MenuItems.Add("Open NorvaTo", (s, e) => TryOpenWizard(StartPage(Program.StartState.kStartStatus)));
+                menu.MenuItems.Add("Open NorvaTo", OpenStatus);
                 menu.MenuItems.Add("About NorvaTo", (s, e) => ShowAbout());
                 menu.MenuItems.Add("Log out", (s, e) => TryLogOut());
                 menu.MenuItems.Add("Exit", (s, e) => ExitApp());
                 m_notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Text = "NorvaTo", ContextMenu = menu, Visible = true };
-                m_notifyIcon.DoubleClick += (s, e) => TryOpenWizard(StartPage(Program.StartState.kStartStatus));
+                m_notifyIcon.DoubleClick += OpenStatus;
             }
             OLBUStatus.StatusChanged += (s, e) => RunOnWindow(ShowStatus);
         }
@@ -115,6 +115,11 @@ namespace OnlineBackup
                 Hide();
             }
             base.OnFormClosing(e);
+        }
+
+        private void OpenStatus(object sender, EventArgs e)
+        {
+            TryOpenWizard(StartPage(Program.StartState.kStartStatus));
         }
 
         private void TryOpenWizard(string page)

@@ -140,6 +140,11 @@ namespace OnlineBackup
         public static string WorkingPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Northwind"), "Northwind Safekeep");
         public const string LogFileName = "NorvaTo";
         public const string LogFileExtension = ".log";
+
+        public static string LogFilePath
+        {
+            get { return Path.Combine(WorkingPath, LogFileName + LogFileExtension); }
+        }
     }
 }
 

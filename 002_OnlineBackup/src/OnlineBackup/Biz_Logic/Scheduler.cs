@@ -15,14 +15,6 @@ namespace OnlineBackup.Biz_Logic
     {
         public class SchedulerNotificationArgs : EventArgs
         {
-            public SchedulerItem Item { get; private set; }
-            public SchedulerItem.WorkResult Result { get; private set; }
-
-            public SchedulerNotificationArgs(SchedulerItem item, SchedulerItem.WorkResult result)
-            {
-                Item = item;
-                Result = result;
-            }
         }
 
         public delegate void WorkNotificationHandler(SchedulerNotificationArgs args);
@@ -36,7 +28,7 @@ namespace OnlineBackup.Biz_Logic
 
         public List<SchedulerItem> Items
         {
-            get { lock (m_items) return m_items; }
+            get { return m_items; }
             set { m_items = value ?? new List<SchedulerItem>(); }
         }
 
@@ -89,7 +81,7 @@ namespace OnlineBackup.Biz_Logic
             WorkNotificationHandler handler = AboutToDoScheduledWork;
             if (handler != null)
             {
-                handler(new SchedulerNotificationArgs(item, SchedulerItem.WorkResult.WorkNotPerformed));
+                handler(new SchedulerNotificationArgs());
             }
         }
 
@@ -98,7 +90,6 @@ namespace OnlineBackup.Biz_Logic
         /// </summary>
         public void OnWorkCompleted(SchedulerItem item, SchedulerItem.WorkResult result)
         {
-            item.Result = result;
             IDPSchedulerConfiguration.Instance.SaveSchedulerConfig();
         }
     }
@@ -120,7 +111,6 @@ namespace OnlineBackup.Biz_Logic
         public DateTime NextScheduledTime { get; set; }
         public DateTime LastTime { get; set; }
         public string Data { get; set; }
-        public WorkResult Result { get; set; }
 
         [XmlIgnore]
         public TimeSpan Interval { get; set; }

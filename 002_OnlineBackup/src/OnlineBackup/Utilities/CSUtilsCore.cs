@@ -306,23 +306,12 @@ namespace OnlineBackup.Utilities
         }
 
         /// <summary>
-        /// Ends the user's session with the account service and forgets the tokens kept here.
+        /// Sends the logout request that ends the user's session with the account service. The
+        /// caller clears and saves the stored tokens.
         /// </summary>
         public static void IppLogout()
         {
-            OLBUPersistedSettings settings = OLBUPersistedSettings.GetInstance();
-            try
-            {
-                IPPUtils.SendGetRequestandGetResponse(GetUserCredentials(), new Dictionary<string, string>(), OAuthSettings.Settings.IPP_APPCENTER + kAPILogout);
-            }
-            finally
-            {
-                settings.IPPAccessToken = null;
-                settings.IPPAccessTokenSecret = null;
-                settings.IPPRequestToken = null;
-                settings.IPPRequestTokenSecret = null;
-                settings.WriteDataToDisk();
-            }
+            IPPUtils.SendGetRequestandGetResponse(GetUserCredentials(), new Dictionary<string, string>(), OAuthSettings.Settings.IPP_APPCENTER + kAPILogout);
         }
 
         /// <summary>
@@ -331,7 +320,7 @@ namespace OnlineBackup.Utilities
         /// </summary>
         public static UpLoadIDPLogFilesReturnCode UpLoadIDPLogFiles(string caption, bool silent, bool showResult, string heading)
         {
-            string log = Path.Combine(OnlineBackupConstants.WorkingPath, OnlineBackupConstants.LogFileName + OnlineBackupConstants.LogFileExtension);
+            string log = OnlineBackupConstants.LogFilePath;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(OAuthSettings.Settings.IPP_APPCENTER +

@@ -74,11 +74,8 @@ namespace OnlineBackup.Utilities
         {
             try
             {
-                string[] entry = (ReadValue(ActiveBackupKey) ?? string.Empty).Split('|');
-                DateTime started;
-                return entry.Length == 2 && entry[0] != Environment.MachineName
-                    && DateTime.TryParse(entry[1], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out started)
-                    && DateTime.Now - started < ActiveBackupTime;
+                PlatformSessionContext context;
+                return ActiveElsewhere(Find(ActiveBackupKey, out context));
             }
             catch (Exception ex)
             {
@@ -87,19 +84,21 @@ namespace OnlineBackup.Utilities
             }
         }
 
+        private static bool ActiveElsewhere(Record record)
+        {
+            string[] entry = (Value(record) ?? string.Empty).Split('|');
+            DateTime started;
+            return entry.Length == 2 && entry[0] != Environment.MachineName
+                && DateTime.TryParse(entry[1], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out started)
+                && DateTime.Now - started < ActiveBackupTime;
+        }
+
         /// <summary>
         /// Marks this machine's backup as started at that time; MinValue marks it ended.
         /// </summary>
         public static void UpdateActiveBackupEntry(DateTime started)
         {
-            try
-            {
-                WriteValue(ActiveBackupKey, started == DateTime.MinValue ? string.Empty : Environment.MachineName + "|" + started.ToString("o"));
-            }
-            catch (Exception ex)
-            {
-                Logger.WriteToLog("Could not update the active backup entry", ex);
-            }
+            UpdateActiveBackupEntry(started, false);
         }
 
         /// <summary>
@@ -108,9 +107,23 @@ namespace OnlineBackup.Utilities
         /// </summary>
         public static void CheckAndUpdateActiveBackup(bool active, DateTime started)
         {
-            if (!CheckForPossibleActiveBackup())
+            UpdateActiveBackupEntry(active ? started : DateTime.MinValue, true);
+        }
+
+        private static void UpdateActiveBackupEntry(DateTime started, bool unlessActiveElsewhere)
+        {
+            try
             {
-                UpdateActiveBackupEntry(active ? started : DateTime.MinValue);
+                PlatformSessionContext context;
+                Record record = Find(ActiveBackupKey, out context);
+                if (!unlessActiveElsewhere || !ActiveElsewhere(record))
+                {
+                    WriteValue(context, record, ActiveBackupKey, started == DateTime.MinValue ? string.Empty : Environment.MachineName + "|" + started.ToString("o"));
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteToLog("Could not update the active backup entry", ex);
             }
         }
 
@@ -121,11 +134,13 @@ namespace OnlineBackup.Utilities
         {
             try
             {
-                string[] machines = Machines();
+                PlatformSessionContext context;
+                Record record = Find(MachinesKey, out context);
+                string[] machines = Machines(record);
                 if (!machines.Contains(Environment.MachineName))
                 {
                     machines = machines.Concat(new[] { Environment.MachineName }).ToArray();
-                    WriteValue(MachinesKey, string.Join("|", machines));
+                    WriteValue(context, record, MachinesKey, string.Join("|", machines));
                 }
                 olbu.OlbuMainWindow.totalMachines = machines.Length;
             }
@@ -139,7 +154,9 @@ namespace OnlineBackup.Utilities
         {
             try
             {
-                WriteValue(MachinesKey, string.Join("|", Machines().Where(m => m != Environment.MachineName)));
+                PlatformSessionContext context;
+                Record record = Find(MachinesKey, out context);
+                WriteValue(context, record, MachinesKey, string.Join("|", Machines(record).Where(m => m != Environment.MachineName)));
             }
             catch (Exception ex)
             {
@@ -147,30 +164,36 @@ namespace OnlineBackup.Utilities
             }
         }
 
-        private static string[] Machines()
+        private static string[] Machines(Record record)
         {
-            return (ReadValue(MachinesKey) ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            return (Value(record) ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        private static string ReadValue(string key)
+        /// <summary>
+        /// The key's record (null when there is none) and the session it was read through (null
+        /// when the user has no DBid).
+        /// </summary>
+        private static Record Find(string key, out PlatformSessionContext context)
         {
-            PlatformSessionContext context;
             RecordSet records = QuickBaseUtils.GetQuickBaseRecordSet(SettingsTable, KeyFieldId, key, RecordIdFieldId, ValueFieldId, out context, SchemaVersion);
-            return records == null || records.Count == 0 ? null : records[0].GetFieldValueById(ValueFieldId);
+            return records == null || records.Count == 0 ? null : records[0];
         }
 
-        private static void WriteValue(string key, string value)
+        private static string Value(Record record)
         {
-            PlatformSessionContext context;
-            RecordSet records = QuickBaseUtils.GetQuickBaseRecordSet(SettingsTable, KeyFieldId, key, RecordIdFieldId, ValueFieldId, out context, SchemaVersion);
+            return record == null ? null : record.GetFieldValueById(ValueFieldId);
+        }
+
+        private static void WriteValue(PlatformSessionContext context, Record record, string key, string value)
+        {
             if (context == null)
             {
                 return;
             }
             string table = OLBUPersistedSettings.GetInstance().DBid + SettingsTable;
-            if (records != null && records.Count > 0)
+            if (record != null)
             {
-                QuickBaseUtils.UpdateQuickBaseRecord(context, table, records[0], ValueFieldId, value);
+                QuickBaseUtils.UpdateQuickBaseRecord(context, table, record, ValueFieldId, value);
             }
             else
             {

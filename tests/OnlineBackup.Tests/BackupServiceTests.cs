@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Microsoft.Win32;
 using olbudataprotect;
 using OnlineBackup.StandIns;
@@ -23,7 +22,6 @@ namespace OnlineBackup.Tests
 
         public BackupServiceTests()
         {
-            ProgramState.Start();
             m_manager = OnlineBackupManager.GetInstance();
             m_settings = OLBUPersistedSettings.GetInstance();
             Directory.CreateDirectory(m_dir);
@@ -31,21 +29,9 @@ namespace OnlineBackup.Tests
 
         public void Dispose()
         {
-            m_settings.IPPAccessToken = m_settings.IPPAccessTokenSecret = m_settings.IPPRequestToken = m_settings.IPPRequestTokenSecret = null;
-            m_settings.CurrentEntitlement = OnlineBackupEntitlements.Unknown;
-            m_settings.WriteDataToDisk();
-            File.Delete(Path.Combine(m_manager.SolutionWorkingDirectory, "solution.credentials"));
+            ProgramState.SignOut();
             m_ipp.Dispose();
             Directory.Delete(m_dir, true);
-        }
-
-        private void SignIn()
-        {
-            Assert.NotNull(m_manager.GetIPPRequestToken());
-            Assert.True(m_manager.SetupIPPConnection("verifier-from-sign-in-page"));
-            m_manager.GetSolutionRequestToken();
-            Assert.True(m_manager.SetupSolutionAuthentication("solution-verifier"));
-            Assert.True(m_manager.IsAuthenticationComplete());
         }
 
         // Nobody is subscribed until a plan is granted; the plan name decides the entitlement, and a withdrawn
@@ -53,7 +39,7 @@ namespace OnlineBackup.Tests
         [Fact]
         public void EntitlementFollowsTheBillingAnswer()
         {
-            SignIn();
+            ProgramState.SignIn();
             Assert.Equal(OnlineBackupEntitlements.NotSubscribed, m_manager.GetUserEntitlement(OnlineBackupManager.EntitlementCheck.ForceRead));
 
             m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Entire PC", AppId = "db1" });
@@ -67,8 +53,8 @@ namespace OnlineBackup.Tests
         [Fact]
         public void NoPlanNoRestore()
         {
-            SignIn();
-            string set = BackUpVersions(out string file);
+            ProgramState.SignIn();
+            string set = BackUpVersions();
             Assert.Null(m_manager.ViewBackupList(set, false));
         }
 
@@ -78,8 +64,8 @@ namespace OnlineBackup.Tests
         public void BackedUpVersionsAreListedAndRestored()
         {
             m_ipp.SetPlan(new IppServiceStandIn.Plan { PlanName = "Entire PC", AppId = "db1" });
-            SignIn();
-            string set = BackUpVersions(out string file);
+            ProgramState.SignIn();
+            string set = BackUpVersions();
 
             OnlineBackupManager.BackupFileInfo entry = Assert.Single(m_manager.ViewBackupList(set, false));
             Assert.Equal("company.qbw", entry.fileName);
@@ -97,7 +83,7 @@ namespace OnlineBackup.Tests
         [Fact]
         public void DowngradePurgesTheVaultsSets()
         {
-            BackUpVersions(out string file);
+            BackUpVersions();
             m_manager.purgeDataOnDowngrade();
             string[] left = null;
             new AlvovioBackupSolution { SolutionWorkingDirectory = m_manager.SolutionWorkingDirectory }.GetListOfBackupSets(ref left);
@@ -127,9 +113,9 @@ namespace OnlineBackup.Tests
             }
         }
 
-        private string BackUpVersions(out string file)
+        private string BackUpVersions()
         {
-            file = Path.Combine(m_dir, "data", "company.qbw");
+            string file = Path.Combine(m_dir, "data", "company.qbw");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             OLBUSetList setList = new OLBUSetList(m_dir) { BackupSetName = "Set " + Guid.NewGuid().ToString("N"), BackupSetSelected = true };
             setList.AddFileToBackupList(file, string.Empty);
@@ -148,8 +134,7 @@ namespace OnlineBackup.Tests
 
         private string WaitForFile(string path)
         {
-            for (DateTime end = DateTime.Now.AddSeconds(30); DateTime.Now < end && (m_manager.RestoreInProgress || !File.Exists(path)); )
-                Thread.Sleep(100);
+            ProgramState.WaitFor(() => !m_manager.RestoreInProgress && File.Exists(path), 30);
             return File.ReadAllText(path);
         }
     }

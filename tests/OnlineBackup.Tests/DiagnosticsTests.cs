@@ -7,11 +7,6 @@ namespace OnlineBackup.Tests
 {
     public class DiagnosticsTests
     {
-        public DiagnosticsTests()
-        {
-            ProgramState.Start();
-        }
-
         // Job 10: the log analysis names the known errors in the program's log, and those the service adds.
         [Fact]
         public void LogAnalysisNamesKnownAndServiceSuppliedErrors()

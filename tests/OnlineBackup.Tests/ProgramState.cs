@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 namespace System.Runtime.CompilerServices
 {
@@ -26,7 +27,6 @@ namespace OnlineBackup.Tests
         internal static void Start()
         {
             OnlineBackupConstants.WorkingPath = WorkFolder;
-            if (s_window != null) return;
             Directory.CreateDirectory(WorkFolder);
             // the tests run in the runner's own domain, unloaded at the end (its process exit is never seen there)
             AppDomain.CurrentDomain.DomainUnload += (sender, args) =>
@@ -52,6 +52,28 @@ namespace OnlineBackup.Tests
         public static void OnWindowThread(Action action)
         {
             s_window.Invoke(action);
+        }
+
+        /// <summary>Signs in to the IPP/billing stand-in server (with the plan the test gave it), as the setup wizard does.</summary>
+        public static OnlineBackupManager SignIn()
+        {
+            OnlineBackupManager manager = OnlineBackupManager.GetInstance();
+            Assert.NotNull(manager.GetIPPRequestToken());
+            Assert.True(manager.SetupIPPConnection("verifier-from-sign-in-page"));
+            manager.GetSolutionRequestToken();
+            Assert.True(manager.SetupSolutionAuthentication("solution-verifier"));
+            Assert.True(manager.IsAuthenticationComplete());
+            return manager;
+        }
+
+        /// <summary>Forgets the sign-in and entitlement, so the next test starts signed out.</summary>
+        public static void SignOut()
+        {
+            OLBUPersistedSettings settings = OLBUPersistedSettings.GetInstance();
+            settings.IPPAccessToken = settings.IPPAccessTokenSecret = settings.IPPRequestToken = settings.IPPRequestTokenSecret = null;
+            settings.CurrentEntitlement = OnlineBackupEntitlements.Unknown;
+            settings.WriteDataToDisk();
+            File.Delete(Path.Combine(OnlineBackupManager.GetInstance().SolutionWorkingDirectory, "solution.credentials"));
         }
 
         /// <summary>Waits up to the time given for work done on other threads.</summary>

@@ -13,33 +13,23 @@ namespace OnlineBackup.Tests
 
         public RestoreTests()
         {
-            ProgramState.Start();
+            m_service.SetPlan(new IppServiceStandIn.Plan { PlanName = "Entire PC", AppId = "dbid-1" });
             Directory.CreateDirectory(m_files);
         }
 
         public void Dispose()
         {
+            ProgramState.SignOut();
             m_service.Dispose();
             Directory.Delete(m_files, true);
-        }
-
-        private OnlineBackupManager SignIn(string planName)
-        {
-            m_service.SetPlan(new IppServiceStandIn.Plan { PlanName = planName, AppId = "dbid-1" });
-            OnlineBackupManager manager = OnlineBackupManager.GetInstance();
-            manager.GetIPPRequestToken();
-            Assert.True(manager.SetupIPPConnection("ipp-verifier"));
-            manager.GetSolutionRequestToken();
-            Assert.True(manager.SetupSolutionAuthentication("solution-verifier"));
-            return manager;
         }
 
         // Job 5: "restore all" brings back the latest version of every file of every backup set.
         [Fact]
         public void RestoreAllBringsBackEverySet()
         {
-            OnlineBackupManager manager = SignIn("Entire PC");
-            var vault = new AlvovioBackupSolution { WorkingDirectory = manager.WorkingDirectory, SolutionWorkingDirectory = manager.SolutionWorkingDirectory };
+            OnlineBackupManager manager = ProgramState.SignIn();
+            var vault = new AlvovioBackupSolution { SolutionWorkingDirectory = manager.SolutionWorkingDirectory };
             foreach (string setName in new[] { "Restore Letters", "Restore Sheets" })
             {
                 string file = Path.Combine(m_files, setName + ".txt");
@@ -74,8 +64,8 @@ namespace OnlineBackup.Tests
         [Fact]
         public void SetsComeBackFromTheBackupServiceAfterReinstall()
         {
-            OnlineBackupManager manager = SignIn("Entire PC");
-            var vault = new AlvovioBackupSolution { WorkingDirectory = manager.WorkingDirectory, SolutionWorkingDirectory = manager.SolutionWorkingDirectory };
+            OnlineBackupManager manager = ProgramState.SignIn();
+            var vault = new AlvovioBackupSolution { SolutionWorkingDirectory = manager.SolutionWorkingDirectory };
             var oldMachine = new OLBUSetList(m_files);
             oldMachine.LoadBackupSetList("Reinstall Letters");
             string file = Path.Combine(m_files, "letter.txt");

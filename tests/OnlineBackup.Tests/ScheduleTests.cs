@@ -12,7 +12,6 @@ namespace OnlineBackup.Tests
 
         public ScheduleTests()
         {
-            ProgramState.Start();
             IDPSchedulerConfiguration.schedulerFileName = Path.Combine(ProgramState.WorkFolder, "IDPScheduler.cfg");
             m_config = IDPSchedulerConfiguration.Instance;
         }

@@ -12,7 +12,6 @@ namespace OnlineBackup.Tests
 
         public SetListTests()
         {
-            ProgramState.Start();
             Directory.CreateDirectory(Path.Combine(m_files, "cache"));
         }
 

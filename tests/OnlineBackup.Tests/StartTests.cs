@@ -54,18 +54,21 @@ namespace OnlineBackup.Tests
             return added;
         }
 
+        /// <summary>Reads the log until it shows the marker, the program ends or 90 s pass; returns what was read.</summary>
+        private string ReadLogUntil(Process process, string marker)
+        {
+            string log = string.Empty;
+            ProgramState.WaitFor(() => (log += NewLog()).Contains(marker) || process.HasExited, 90);
+            return log;
+        }
+
         /// <summary>Runs the program until its log shows the marker (or it ends); returns the new log.</summary>
         private string Run(string args, string marker)
         {
-            string log = string.Empty;
+            string log;
             using (Process process = Start(args))
             {
-                DateTime end = DateTime.Now.AddSeconds(90);
-                while (!process.HasExited && !log.Contains(marker) && DateTime.Now < end)
-                {
-                    Thread.Sleep(250);
-                    log += NewLog();
-                }
+                log = ReadLogUntil(process, marker);
                 if (!process.HasExited)
                 {
                     process.Kill();
@@ -114,13 +117,7 @@ namespace OnlineBackup.Tests
             {
                 try
                 {
-                    DateTime end = DateTime.Now.AddSeconds(90);
-                    string log = string.Empty;
-                    while (!log.Contains("Opening wizard page") && DateTime.Now < end)
-                    {
-                        Thread.Sleep(250);
-                        log += NewLog();
-                    }
+                    ReadLogUntil(first, "Opening wizard page");
                     using (Process second = Start("/Status"))
                     {
                         Assert.True(second.WaitForExit(60000));

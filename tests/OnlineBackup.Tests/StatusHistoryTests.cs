@@ -9,11 +9,6 @@ namespace OnlineBackup.Tests
 {
     public class StatusHistoryTests
     {
-        public StatusHistoryTests()
-        {
-            ProgramState.Start();
-        }
-
         // Job 6: the outcome of a backup, with each set's result and failed files, is what the next run reads back.
         [Fact]
         public void BackupOutcomeIsReadBackOnTheNextRun()

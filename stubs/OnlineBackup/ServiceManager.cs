@@ -1,10 +1,12 @@
 // Stand-in for the host program's update service manager (COM SERVICEMGR2003Lib): a channel "downloads" its
 // update by copying the files of an update source folder (UPDATE_CHANNEL_SOURCE/<channel>) into the host
-// program's Components/<channel>/OCD folder, reporting status and completion as the COM events did.
+// program's Components/<channel>/OCD folder under its data path, reporting status and completion as the COM
+// events did (an empty status with error 0 is success).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Microsoft.Win32;
 
 namespace SERVICEMGR2003Lib
 {
@@ -25,9 +27,11 @@ namespace SERVICEMGR2003Lib
         internal string HostFolder;
         private CServices m_services;
 
+        /// <summary>The host's data path for that version and flavor, as the host registered it; else the program folder handed in.</summary>
         public void InitializeVFP(int version, string flavor, string exePath)
         {
-            HostFolder = Path.GetDirectoryName(exePath) ?? ".";
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Intuit\FenriVex\" + version + @".0\" + flavor))
+                HostFolder = (key == null ? null : key.GetValue("DataPath") as string) ?? exePath;
         }
 
         public void InitializeChannels()
@@ -108,7 +112,7 @@ namespace SERVICEMGR2003Lib
         private void Download()
         {
             int error = 0;
-            string status = "Complete";
+            string status = string.Empty;
             try
             {
                 string source = Path.Combine(Environment.GetEnvironmentVariable(CServiceManagerClass.SourceVariable) ?? "", Name);

@@ -32,12 +32,12 @@ namespace OnlineBackup.Tests
         {
             using (var service = new IppServiceStandIn())
             {
-                service.SetExpression("UPDATE_TASK", "if(QBVersion >= Version('29.0') && IsMatch(UserEmail, '@example.com$'), '31.0.2', 'NO_UPDATE')");
+                service.SetExpression("SAMPLE_TASK", "if(QBVersion >= Version('29.0') && IsMatch(UserEmail, '@example.com$'), '31.0.2', 'NO_UPDATE')");
                 ExpressionEvaluator evaluator = ExpressionEvaluator.GetInstance();
                 evaluator.AddGlobalParam("QBVersion", new Version("30.0"));
                 evaluator.AddGlobalParam("UserEmail", "owner@example.com");
 
-                string expression = CSUtils.GetExpressionFromServer("UPDATE_TASK");
+                string expression = CSUtils.GetExpressionFromServer("SAMPLE_TASK");
                 Assert.Equal("31.0.2", evaluator.EvaluateExpression(expression));
                 evaluator.AddGlobalParam("QBVersion", new Version("28.0"));
                 Assert.Equal("NO_UPDATE", evaluator.EvaluateExpression(expression));

@@ -1,7 +1,11 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Microsoft.Win32;
+using OnlineBackup.StandIns;
+using OnlineBackup.Utilities;
 using TaskScheduler;
 using Xunit;
 
@@ -154,33 +158,66 @@ namespace OnlineBackup.Tests
             }
         }
 
-        // Self-update download: the channel client asks the host's service manager for the program's channel,
-        // which fetches the patch into the host's components folder and reports completion.
+        // Self-update: with the host registered and the service naming a newer version, GetOCDInfo asks for a download;
+        // the channel download through the host's service manager reports success as UpdateCompleteHandler takes it and
+        // leaves the patch where the update looks for it; the service naming the running version gives no update.
         [Fact]
-        public void ChannelUpdateFetchesThePatch()
+        public void UpdateDownloadsThePatchWhereItIsLookedFor()
         {
-            string source = Path.Combine(m_home, "channels");
+            string data = Path.Combine(m_home, "hostdata"), source = Path.Combine(m_home, "channels");
+            Directory.CreateDirectory(data);
+            Directory.CreateDirectory(Path.Combine(m_home, "host"));
             Directory.CreateDirectory(Path.Combine(source, "DataProtect"));
             File.WriteAllText(Path.Combine(source, "DataProtect", "IDPPatch.exe"), "patch 1.52");
-            string saved = Environment.GetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable);
+            // the new program beside the patch, carrying its version as a built program does
+            var built = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters { OutputAssembly = Path.Combine(source, "DataProtect", "NorvaTo.exe"), GenerateExecutable = true },
+                "[assembly: System.Reflection.AssemblyFileVersion(\"1.52.0.0\")] class P { static void Main() { } }");
+            Assert.False(built.Errors.HasErrors);
+
+            string hostKey = @"Software\Intuit\FenriVex\21.0\test" + Guid.NewGuid().ToString("N");
+            using (RegistryKey host = Registry.LocalMachine.CreateSubKey(hostKey))
+            {
+                host.SetValue("DataPath", data);
+                host.SetValue("Path", Path.Combine(m_home, "host", "QBW32.exe"));
+                host.SetValue("QBVersion", "21004");
+            }
+            string savedSource = Environment.GetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable);
             Environment.SetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable, source);
+            OLBUPersistedSettings settings = OLBUPersistedSettings.GetInstance();
+            settings.SetupComplete = true;
             try
             {
-                var update = new OnlineBackup.Utilities.ChannelUpdateManager("DataProtect", true, 21, "pro", Path.Combine(m_home, "host", "QBW32.exe"));
-                var done = new ManualResetEvent(false);
-                string status = null;
-                int error = -1;
-                update.UpdateCompleted += (s, e) => { status = s; error = e; done.Set(); };
-                update.UpdateNow();
+                using (var ipp = new IppServiceStandIn())
+                {
+                    ipp.SetExpression("UPDATE_TASK", "if(IsMatch(UserEmail, '@early.example.com$'), '1.52.0.0', '1.51.21.4003')");
+                    ExpressionEvaluator.GetInstance().AddGlobalParam("UserEmail", "owner@early.example.com");
+                    Assert.Equal(OCDUtils.UpdateType.Download, OCDUtils.GetOCDInfo().UpdateType);
 
-                Assert.True(done.WaitOne(30000));
-                Assert.Equal("Complete", status);
-                Assert.Equal(0, error);
-                Assert.Equal("patch 1.52", File.ReadAllText(Path.Combine(m_home, "host", "Components", "DataProtect", "OCD", "IDPPatch.exe")));
+                    QBRegEntry entry = OCDUtils.FindLatestQB();
+                    var update = new ChannelUpdateManager("DataProtect", true, entry.qbMajorVersion, entry.flavor, entry.qbExePath);
+                    var done = new ManualResetEvent(false);
+                    string status = null;
+                    int error = -1;
+                    update.UpdateCompleted += (s, e) => { status = s; error = e; done.Set(); };
+                    update.UpdateNow();
+                    Assert.True(done.WaitOne(30000));
+                    Assert.True(string.IsNullOrEmpty(status) && error == 0, status + " " + error);
+
+                    Assert.True(OCDUtils.PatchAvailable(out string patch, out Version version, false));
+                    Assert.Equal(new Version("1.52.0.0"), version);
+                    Assert.Equal("patch 1.52", File.ReadAllText(patch));
+                    Assert.StartsWith(data, patch);
+
+                    ExpressionEvaluator.GetInstance().AddGlobalParam("UserEmail", "owner@example.com");
+                    Assert.Equal(OCDUtils.UpdateType.None, OCDUtils.GetOCDInfo().UpdateType);
+                }
             }
             finally
             {
-                Environment.SetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable, saved);
+                settings.SetupComplete = false;
+                Environment.SetEnvironmentVariable(SERVICEMGR2003Lib.CServiceManagerClass.SourceVariable, savedSource);
+                Registry.LocalMachine.DeleteSubKeyTree(hostKey, false);
             }
         }
     }

@@ -37,8 +37,9 @@ namespace OAuthHelper
         public string URL_REQUEST_TOKEN { get { return m_base + "/oauth/request_token"; } }
         public string URL_ACCESS_TOKEN { get { return m_base + "/oauth/access_token"; } }
         public string URL_DYNAMIC_KEY { get { return m_base + "/oauth/dynamic_key"; } }
-        public string URL_AUTOGRANT { get { return IPP_APPCENTER + "/autogrant"; } }
-        public string URL_CHANGE_PLAN { get { return IPP_APPCENTER + "/changeplan"; } }
+        // the callers append a request token, or a dbid, straight to these two
+        public string URL_AUTOGRANT { get { return IPP_APPCENTER + "/autogrant?oauth_token="; } }
+        public string URL_CHANGE_PLAN { get { return IPP_APPCENTER + "/changeplan?dbid="; } }
         public string URL_MANAGE_ACCOUNT { get { return IPP_APPCENTER + "/manageaccount"; } }
     }
 }

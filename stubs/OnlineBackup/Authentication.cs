@@ -92,9 +92,10 @@ namespace olbudataprotect
             return true;
         }
 
+        /// <summary>The solution's request token, issued by the IPP service so that its autogrant can grant it.</summary>
         public string GetSolutionRequestToken()
         {
-            m_solutionRequest = Guid.NewGuid().ToString("N");
+            m_solutionRequest = OAuthCredentials.ParseCredentials(Get(OAuthSettings.Settings.URL_REQUEST_TOKEN)).AccessKey;
             return m_solutionRequest;
         }
 

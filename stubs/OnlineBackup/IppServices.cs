@@ -1,7 +1,7 @@
-// Stand-in for the IPP platform services the program calls (OAuth tokens, account entitlements, billing status,
-// hosted tables, expressions): a small HTTP server on 127.0.0.1 at a free port, started by a test or example,
-// which sets IPP_SERVICE_URL so the SDK stand-in's URLs point at it. Nobody is subscribed until the caller's own
-// SetPlan says so.
+// Stand-in for the IPP platform services the program calls (the sign-in pages and OAuth tokens, account entitlements,
+// billing status, hosted tables, expressions): a small HTTP server on 127.0.0.1 at a free port, started by a test or
+// by stubs/IppService, which sets IPP_SERVICE_URL so the SDK stand-in's URLs point at it. Nobody is subscribed until
+// the caller's own SetPlan says so; the plan pages show the plan and change nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,6 +34,10 @@ namespace OnlineBackup.StandIns
         private readonly object m_lock = new object();
         private readonly Dictionary<string, string> m_expressions = new Dictionary<string, string>();
         private readonly Dictionary<string, List<Intuit.Platform.Client.Core.Record>> m_tables = new Dictionary<string, List<Intuit.Platform.Client.Core.Record>>();
+        private readonly Dictionary<string, string> m_passwords = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> m_dbids = new Dictionary<string, string>();
+        // request tokens this server issued, with the verifier autogrant gave each (null until then)
+        private readonly Dictionary<string, string> m_verifiers = new Dictionary<string, string>();
         private Plan m_plan;
 
         public string BaseUrl { get; private set; }
@@ -52,6 +56,12 @@ namespace OnlineBackup.StandIns
             lock (m_lock) m_plan = plan;
         }
 
+        /// <summary>Adds an account that the landing page's sign-in form accepts.</summary>
+        public void AddAccount(string user, string password)
+        {
+            lock (m_lock) m_passwords[user] = password;
+        }
+
         /// <summary>Sets the text the expression service answers for a name.</summary>
         public void SetExpression(string name, string expression)
         {
@@ -67,14 +77,63 @@ namespace OnlineBackup.StandIns
 
             if (path == "/oauth/request_token")
             {
-                Reply(context, 200, "text/plain", "oauth_token=" + Guid.NewGuid().ToString("N") + "&oauth_token_secret=" + Guid.NewGuid().ToString("N"));
+                string token = Guid.NewGuid().ToString("N");
+                lock (m_lock) m_verifiers[token] = null;
+                Reply(context, 200, "text/plain", "oauth_token=" + token + "&oauth_token_secret=" + Guid.NewGuid().ToString("N"));
             }
             else if (path == "/oauth/access_token")
             {
-                if (string.IsNullOrEmpty(request.QueryString["oauth_verifier"]))
-                    Reply(context, 401, "text/plain", "verifier missing");
+                string token = request.QueryString["oauth_token"] ?? "", verifier = request.QueryString["oauth_verifier"], granted;
+                lock (m_lock)
+                {
+                    m_verifiers.TryGetValue(token, out granted);
+                    if (granted != null && granted == verifier)
+                        m_verifiers.Remove(token);
+                }
+                if (granted == null || granted != verifier)
+                    Reply(context, 401, "text/plain", "verifier not granted for this token");
                 else
                     Reply(context, 200, "text/plain", "oauth_token=" + Guid.NewGuid().ToString("N") + "&oauth_token_secret=" + Guid.NewGuid().ToString("N"));
+            }
+            else if (path == "/appcenter/landing")
+            {
+                Page(context, "Sign in", SignInForm);
+            }
+            else if (path == "/appcenter/signin")
+            {
+                var form = System.Web.HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd());
+                string user = form["user"] ?? "", password, dbid = null;
+                lock (m_lock)
+                {
+                    if (m_passwords.TryGetValue(user, out password) && password == form["password"] && !m_dbids.TryGetValue(user, out dbid))
+                        m_dbids[user] = dbid = Guid.NewGuid().ToString("N").Substring(0, 9);
+                }
+                if (dbid == null)
+                    Page(context, "Sign in", "<p>Wrong user ID or password.</p>" + SignInForm);
+                else
+                    Page(context, "Signed in", "<p>Loading your application...</p><iframe src=\"/db/" + dbid + "/olbu.html\"></iframe>");
+            }
+            else if (path.StartsWith("/db/") && path.EndsWith("/olbu.html"))
+            {
+                Page(context, "Online backup", "<p>Online backup is ready for this company.</p>");
+            }
+            else if (path == "/appcenter/autogrant")
+            {
+                // shown in the sign-in browser, which reads the result and verifier from the page's text
+                string token = request.QueryString["oauth_token"] ?? "", verifier = Guid.NewGuid().ToString("N");
+                bool issued;
+                lock (m_lock)
+                {
+                    issued = m_verifiers.ContainsKey(token);
+                    if (issued)
+                        m_verifiers[token] = verifier;
+                }
+                Reply(context, 200, "text/html", issued ? "{\"result\":\"ok\",\"verifier\":\"" + verifier + "\"}" : "{\"result\":\"error\",\"message\":\"unknown request token\"}");
+            }
+            else if (path == "/appcenter/changeplan" || path == "/appcenter/manageaccount")
+            {
+                Page(context, "Your plan", "<p>Company: " + WebUtility.HtmlEncode(request.QueryString["dbid"] ?? "") + "</p><p>Plan: " +
+                    (plan == null ? "none" : WebUtility.HtmlEncode(plan.PlanName)) + "</p>");
             }
             else if (path.EndsWith("/api/v1/Account/Entitlements") || path.EndsWith("/api/v1/Account/EntitlementsByLicense"))
             {
@@ -119,6 +178,14 @@ namespace OnlineBackup.StandIns
             {
                 Reply(context, 404, "text/plain", "no such service");
             }
+        }
+
+        private const string SignInForm = "<form method=\"post\" action=\"/appcenter/signin\"><p>User ID <input name=\"user\"></p>" +
+            "<p>Password <input name=\"password\" type=\"password\"></p><input type=\"submit\" value=\"Sign In\"></form>";
+
+        private static void Page(HttpListenerContext context, string title, string body)
+        {
+            Reply(context, 200, "text/html", "<html><head><title>" + title + "</title></head><body>" + body + "</body></html>");
         }
 
         /// <summary>Hosted tables: GET ?fid=&amp;value= finds records, POST adds or updates one.</summary>

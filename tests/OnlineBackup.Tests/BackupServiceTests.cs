@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using olbudataprotect;
+using OnlineBackup.QB_Comm;
 using OnlineBackup.StandIns;
 using OnlineBackup.Utilities;
 using Xunit;
@@ -32,6 +37,34 @@ namespace OnlineBackup.Tests
             ProgramState.SignOut();
             m_ipp.Dispose();
             Directory.Delete(m_dir, true);
+        }
+
+        // Job 2: the landing page's form takes a known account to an olbu.html page whose path carries the 9-character
+        // DBID that the sign-in page's rules read; a wrong password gets none; autogrant grants only tokens the service issued.
+        [Fact]
+        public void SignInPagesLeadToTheAppAndItsTokens()
+        {
+            m_ipp.AddAccount("jane@example.com", "secret");
+            using (var browser = new WebClient())
+            {
+                string landing = browser.DownloadString(QBAccessPoints.GetLandingPageURLForAccessPoint(QBAccessPoints.AccessPoint.DirectToIPPLogin));
+                string action = OAuthHelper.OAuthSettings.Settings.IPP_HOST + Regex.Match(landing, "<form method=\"post\" action=\"([^\"]+)\"").Groups[1].Value;
+                Func<string, string> signIn = password => Encoding.UTF8.GetString(browser.UploadValues(action,
+                    new NameValueCollection { { "user", "jane@example.com" }, { "password", password } }));
+
+                Assert.DoesNotContain("olbu.html", signIn("wrong"));
+                string page = signIn("secret");
+                // SignInBrowser_LoadCompletedProxy: the iframe's relative olbu.html address, made absolute against IPP_HOST
+                Uri olbu = new Uri(OAuthHelper.OAuthSettings.Settings.IPP_HOST + Regex.Match(page, "iframe src=\"([^\"]*olbu.html)\"").Groups[1].Value);
+                // DetermineAppNavigationState: 9 characters after "/db/" of a path ending in olbu.html
+                string path = olbu.GetLeftPart(UriPartial.Path);
+                Assert.EndsWith("olbu.html", path);
+                Assert.Matches("^[a-zA-Z0-9]{9}/olbu.html$", path.Substring(path.IndexOf("/db/") + 4));
+                Assert.Contains("Online backup", browser.DownloadString(olbu));
+            }
+
+            Assert.Null(ProgramState.Autogrant("not-issued", "IPPRequestToken"));
+            ProgramState.SignIn();
         }
 
         // Nobody is subscribed until a plan is granted; the plan name decides the entitlement, and a withdrawn

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -54,16 +55,27 @@ namespace OnlineBackup.Tests
             s_window.Invoke(action);
         }
 
-        /// <summary>Signs in to the IPP/billing stand-in server (with the plan the test gave it), as the setup wizard does.</summary>
+        /// <summary>Signs in to the IPP/billing stand-in server (with the plan the test gave it), as the sign-in page does:
+        /// each request token is granted by the autogrant page and its verifier handed to the manager.</summary>
         public static OnlineBackupManager SignIn()
         {
             OnlineBackupManager manager = OnlineBackupManager.GetInstance();
-            Assert.NotNull(manager.GetIPPRequestToken());
-            Assert.True(manager.SetupIPPConnection("verifier-from-sign-in-page"));
-            manager.GetSolutionRequestToken();
-            Assert.True(manager.SetupSolutionAuthentication("solution-verifier"));
+            Assert.True(manager.SetupIPPConnection(Autogrant(manager.GetIPPRequestToken(), "IPPRequestToken")));
+            Assert.True(manager.SetupSolutionAuthentication(Autogrant(manager.GetSolutionRequestToken(), "SymRequestToken")));
             Assert.True(manager.IsAuthenticationComplete());
             return manager;
+        }
+
+        /// <summary>The verifier on the autogrant page for a request token, read as the sign-in page reads it; null if none.</summary>
+        public static string Autogrant(string requestToken, string tokenType)
+        {
+            string body;
+            using (var client = new WebClient())
+                body = client.DownloadString(OAuthHelper.OAuthSettings.Settings.URL_AUTOGRANT + requestToken + "&tokenType=" + tokenType);
+            if (!body.Contains("\"result\":\"ok\"") || !body.Contains("\"verifier\":"))
+                return null;
+            string rest = body.Substring(body.IndexOf("\"verifier\":") + 12);
+            return rest.Substring(0, rest.IndexOf("\""));
         }
 
         /// <summary>Forgets the sign-in and entitlement, so the next test starts signed out.</summary>

@@ -72,6 +72,7 @@ namespace olbu.WizardControls
             Controls.Add(detailLabel);
             Controls.Add(m_buttons);
             Controls.Add(headingLabel);
+            ActiveControl = (Control)AcceptButton;
         }
 
         private void AddButton(string text, Results result)

@@ -65,6 +65,7 @@ namespace OnlineBackup
                 m_notifyIcon.DoubleClick += OpenStatus;
             }
             OLBUStatus.StatusChanged += (s, e) => RunOnWindow(ShowStatus);
+            Logger.WriteToLog("IPP services at: {0}", OAuthHelper.OAuthSettings.Settings.IPP_HOST, Logger.OLBULogLevel.INFO);
         }
 
         public static OLBUMainWindow GetInstance()
@@ -151,6 +152,7 @@ namespace OnlineBackup
             if (wizard == null)
             {
                 wizard = new olbu.OlbuMainWindow(start);
+                System.Windows.Forms.Integration.ElementHost.EnableModelessKeyboardInterop(wizard);
             }
             else
             {
@@ -221,8 +223,12 @@ namespace OnlineBackup
         private static void ForwardProgress(string phase, string folder, string file, UInt64 total, UInt64 done, string setName)
         {
             olbu.OlbuMainWindow wizard = olbu.OlbuMainWindow.GetInstance();
-            if (wizard != null && wizard.StatusControl != null)
-                wizard.StatusControl.ProgressCallback(phase, folder, file, total, done, setName);
+            if (wizard != null)
+                wizard.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (wizard.StatusControl != null)
+                        wizard.StatusControl.ProgressCallback(phase, folder, file, total, done, setName);
+                }));
         }
 
         public void ShowBalloonTip(string text, int timeout)

@@ -301,7 +301,7 @@ namespace olbu
 			else if (wizardStart == WizardStart.PostAuthSetup && CreateAuthentication(false) && CheckIfReadyToMoveOn())
 			{
 				OnlineBackupEntitlements entitlement = OnlineBackupManager.GetInstance().GetUserEntitlement(OnlineBackupManager.EntitlementCheck.UseCachedValue);
-				if (entitlement == OnlineBackupEntitlements.EntirePC || entitlement == OnlineBackupEntitlements.MultiPC)
+				if (entitlement == OnlineBackupEntitlements.EntirePC)
 				{
 					getUserControl(WizardController.ActivePage.SIGNIN).Visibility = Visibility.Hidden;
 					getUserControl(WizardController.ActivePage.BACKUP_MULTIQB).Visibility = Visibility.Hidden;
@@ -474,8 +474,8 @@ namespace olbu
 			}
 			else
 			{
-				// Status, AutoBackup and LoadOnly all need valid settings and a FenriVexOnly,
-				// EntirePC or MultiPC entitlement. Otherwise they land on the default sign-in page.
+				// Status, AutoBackup and LoadOnly all need valid settings and a FenriVexOnly or
+				// EntirePC entitlement. Otherwise they land on the default sign-in page.
 				bool passedOK = CheckIfReadyToMoveOn();
 				if (passedOK == false)
 				{
@@ -572,7 +572,7 @@ namespace olbu
 						Logger.WriteToLog("Error retrieving user entitlement", all);
 
 					// After a failed read, the cached entitlement is used only when it is already
-					// FenriVexOnly, EntirePC or MultiPC. Otherwise the entitlement stays Unknown, and the
+					// FenriVexOnly or EntirePC. Otherwise the entitlement stays Unknown, and the
 					// Unknown value is persisted below.
 					if (VerifyAuthentication())
 					{
@@ -640,12 +640,11 @@ namespace olbu
 
 			if (backupManager.IsAuthenticationComplete())
 			{
-				// Only the paid entitlements count as ready. Unknown fails here even when
-				// authentication is complete.
+				// Only these two entitlements count as ready. MultiPC and Unknown fail here even
+				// when authentication is complete.
 				if (
 					(settings.CurrentEntitlement == OnlineBackupEntitlements.FenriVexOnly) ||
-					(settings.CurrentEntitlement == OnlineBackupEntitlements.EntirePC) ||
-					(settings.CurrentEntitlement == OnlineBackupEntitlements.MultiPC))
+					(settings.CurrentEntitlement == OnlineBackupEntitlements.EntirePC))
 				{
 					return true;
 				}

@@ -83,14 +83,15 @@ namespace OnlineBackup.StandIns
             }
             else if (path == "/oauth/access_token")
             {
-                string token = request.QueryString["oauth_token"] ?? "", verifier = request.QueryString["oauth_verifier"], granted;
+                string token = request.QueryString["oauth_token"] ?? "", verifier = request.QueryString["oauth_verifier"];
+                bool granted;
                 lock (m_lock)
                 {
-                    m_verifiers.TryGetValue(token, out granted);
-                    if (granted != null && granted == verifier)
+                    granted = m_verifiers.TryGetValue(token, out string given) && given != null && given == verifier;
+                    if (granted)
                         m_verifiers.Remove(token);
                 }
-                if (granted == null || granted != verifier)
+                if (!granted)
                     Reply(context, 401, "text/plain", "verifier not granted for this token");
                 else
                     Reply(context, 200, "text/plain", "oauth_token=" + Guid.NewGuid().ToString("N") + "&oauth_token_secret=" + Guid.NewGuid().ToString("N"));
